@@ -8,7 +8,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 using ALNOVIO.GH.Base;
 using ALNOVIO.GH.Core;
-using ALNOVIO.GH.Core.CdbRecords;
+using static ALNOVIO.GH.Core.CdbRecords;
 
 namespace ALNOVIO.GH.Components
 {
@@ -26,7 +26,7 @@ namespace ALNOVIO.GH.Components
         public AnimatedModes()
             : base("Animated Modes", "Mode",
                 "Animate eigenmode shapes — Play/Speed/Amplitude, Light/Full render, Loop/Bounce mode cycling.",
-                suite: "Visualise")
+                subcategory: "Visualise")
         {
         }
 

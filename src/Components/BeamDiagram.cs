@@ -10,7 +10,7 @@ using GH_IO.Serialization;
 using Rhino.Geometry;
 using ALNOVIO.GH.Base;
 using ALNOVIO.GH.Core;
-using ALNOVIO.GH.Core.CdbRecords;
+using static ALNOVIO.GH.Core.CdbRecords;
 
 namespace ALNOVIO.GH.Components
 {

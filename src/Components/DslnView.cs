@@ -5,7 +5,6 @@ using System.Linq;
 using Grasshopper.Kernel;
 using Rhino.Display;
 using Rhino.Geometry;
-using ALNOVIO.GH.Attributes;
 using ALNOVIO.GH.Base;
 using ALNOVIO.GH.Core;
 

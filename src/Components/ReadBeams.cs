@@ -6,7 +6,7 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using ALNOVIO.GH.Base;
-using ALNOVIO.GH.Core.CdbRecords;
+using static ALNOVIO.GH.Core.CdbRecords;
 
 namespace ALNOVIO.GH.Components
 {
@@ -43,7 +43,7 @@ namespace ALNOVIO.GH.Components
             var lines = new List<GH_Line>();
 
             int g = -1;
-            DA.GetData(2, ref g);
+            DA.GetData(1, ref g);
             // The default of -1, or any negative group, turns the filter off.
             bool filter = g >= 0;
 

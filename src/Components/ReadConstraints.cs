@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using ALNOVIO.GH.Base;
-using ALNOVIO.GH.Core.CdbRecords;
+using static ALNOVIO.GH.Core.CdbRecords;
 
 namespace ALNOVIO.GH.Components
 {
@@ -26,6 +26,42 @@ namespace ALNOVIO.GH.Components
             pManager.AddVectorParameter("Direction", "Dir", "Coupling direction vector", GH_ParamAccess.list);
             pManager.AddIntegerParameter("RefNode1", "R1", "Reference node 1", GH_ParamAccess.list);
             pManager.AddIntegerParameter("RefNode2", "R2", "Reference node 2", GH_ParamAccess.list);
+        }
+
+        protected override unsafe void SolveWithCdb(IGH_DataAccess DA, ALNOVIO.GH.Core.CdbWrapper cdb)
+        {
+            var nodes = ALNOVIO.GH.Core.NodeLookup.Build(cdb);
+            var nrs = new List<int>();
+            var pts = new List<Point3d>();
+            var types = new List<int>(); var groups = new List<int>();
+            var dofs = new List<string>();
+            var dirs = new List<Vector3d>();
+            var ref1 = new List<int>(); var ref2 = new List<int>();
+            foreach (var k in cdb.ReadAll<CNodeKin>(KwhKinConstraints, 0))
+            {
+                if (k.Nr <= 0) continue;
+                int type = k.Ktl % 100;
+                nrs.Add(k.Nr);
+                // A node missing from the node table falls back to the origin so Points stays
+                // index-aligned with Nodes.
+                pts.Add(nodes.TryGetValue(k.Nr, out var p) ? p : Point3d.Origin);
+                types.Add(type);
+                groups.Add(k.Ktl / 10000);
+                dofs.Add(KtlToString(type));
+                dirs.Add(new Vector3d(k.Dxyz[0], k.Dxyz[1], k.Dxyz[2]));
+                ref1.Add(k.Kr[0]); ref2.Add(k.Kr[1]);
+            }
+
+            if (nrs.Count == 0)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No kinematic constraints (kwh 21) found.");
+                return;
+            }
+            DA.SetDataList(0, nrs); DA.SetDataList(1, pts);
+            DA.SetDataList(2, types); DA.SetDataList(3, groups);
+            DA.SetDataList(4, dofs); DA.SetDataList(5, dirs);
+            DA.SetDataList(6, ref1); DA.SetDataList(7, ref2);
+            Message = $"{nrs.Count} constraints";
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ using Grasshopper.Kernel;
 using Rhino.Geometry;
 using ALNOVIO.GH.Base;
 using ALNOVIO.GH.Core;
-using ALNOVIO.GH.Core.CdbRecords;
+using static ALNOVIO.GH.Core.CdbRecords;
 
 namespace ALNOVIO.GH.Components
 {

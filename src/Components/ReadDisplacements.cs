@@ -6,7 +6,7 @@ using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using ALNOVIO.GH.Base;
 using ALNOVIO.GH.Core;
-using ALNOVIO.GH.Core.CdbRecords;
+using static ALNOVIO.GH.Core.CdbRecords;
 
 namespace ALNOVIO.GH.Components
 {

@@ -80,7 +80,7 @@ namespace ALNOVIO.GH.Components
             var fk = new List<double>();
 
             // All material numbers present (kwh=1)
-            var nums = cdb.EnumerateKeys().Where(k => k.Kwh == 1 && k.Num > 0).Select(k => k.Num)
+            var nums = cdb.EnumerateKeys().Where(k => k.kwh == 1 && k.no > 0).Select(k => k.no)
                           .OrderBy(x => x).ToList();
 
             // A single 8 KB buffer is reused for every record; len gives the valid byte count of

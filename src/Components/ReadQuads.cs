@@ -5,7 +5,7 @@ using Grasshopper.Kernel;
 using Rhino.Geometry;
 using ALNOVIO.GH.Base;
 using ALNOVIO.GH.Core;
-using ALNOVIO.GH.Core.CdbRecords;
+using static ALNOVIO.GH.Core.CdbRecords;
 
 namespace ALNOVIO.GH.Components
 {
@@ -35,6 +35,53 @@ namespace ALNOVIO.GH.Components
             pManager.AddIntegerParameter("N4", "N4", "Node 4 (0 if triangle)", GH_ParamAccess.list);
             pManager.AddNumberParameter("Thickness", "T", "Element thickness [m]", GH_ParamAccess.list);
             pManager.AddMeshParameter("Mesh", "M", "Joined quad/tri mesh", GH_ParamAccess.item);
+        }
+
+        protected override unsafe void SolveWithCdb(IGH_DataAccess DA, CdbWrapper cdb)
+        {
+            int g = -1;
+            DA.GetData(1, ref g);
+            int divisor = GroupHelper.GetDivisor(cdb);
+
+            var numbers = new List<int>();
+            var groups = new List<int>();
+            var n1 = new List<int>(); var n2 = new List<int>(); var n3 = new List<int>(); var n4 = new List<int>();
+            var thick = new List<double>();
+            var context = new MeshBuildContext { vmap = new Dictionary<int, int>(), nodes = NodeLookup.Build(cdb), mesh = new Mesh() };
+
+            foreach (var q in cdb.ReadAll<CQuad>(KwhQuads, KwlQuadData))
+            {
+                if (q.Nr <= 0) continue;
+                int grp = GroupHelper.GetGroup(q.Nr, divisor);
+                if (g >= 0 && grp != g) continue;
+                // A fourth node of 0, or one repeating the third, makes the element a triangle.
+                bool tri = q.Node[3] == 0 || q.Node[3] == q.Node[2];
+                numbers.Add(q.Nr); groups.Add(grp);
+                n1.Add(q.Node[0]); n2.Add(q.Node[1]); n3.Add(q.Node[2]); n4.Add(tri ? 0 : q.Node[3]);
+                thick.Add(q.Thick[0]);
+
+                var v = new int[tri ? 3 : 4];
+                bool known = true;
+                for (int k = 0; k < v.Length && known; k++) v[k] = GetOrAddVertex(q.Node[k], out known, ref context);
+                // An element with an unknown node stays out of the mesh but keeps its list entries.
+                if (!known) continue;
+                if (tri) context.mesh.Faces.AddFace(v[0], v[1], v[2]);
+                else context.mesh.Faces.AddFace(v[0], v[1], v[2], v[3]);
+            }
+
+            if (numbers.Count == 0)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No quad elements (kwh 200) found.");
+                return;
+            }
+            context.mesh.Normals.ComputeNormals();
+
+            DA.SetDataList(0, numbers);
+            DA.SetDataList(1, groups);
+            DA.SetDataList(2, n1); DA.SetDataList(3, n2); DA.SetDataList(4, n3); DA.SetDataList(5, n4);
+            DA.SetDataList(6, thick);
+            DA.SetData(7, context.mesh);
+            Message = $"{numbers.Count} quads";
         }
 
         /// <summary>

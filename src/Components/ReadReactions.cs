@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using ALNOVIO.GH.Base;
-using ALNOVIO.GH.Core.CdbRecords;
+using static ALNOVIO.GH.Core.CdbRecords;
 using ALNOVIO.GH.Core;
 
 namespace ALNOVIO.GH.Components

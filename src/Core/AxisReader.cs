@@ -114,8 +114,8 @@ namespace ALNOVIO.GH.Core
         {
             // Key number 0 is excluded, so only numbered axis groups are read.
             var groups = cdb.EnumerateKeys()
-                .Where(k => k.Type == 3 && k.Nr != 0)
-                .Select(k => k.Nr).ToList();
+                .Where(k => k.kwh == 3 && k.no != 0)
+                .Select(k => k.no).ToList();
 
             var axes = new List<Axis>();
             // One 256 KB buffer is reused for every record; a record longer than that depends on

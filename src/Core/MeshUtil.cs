@@ -71,7 +71,7 @@ namespace ALNOVIO.GH.Core
 
         /// <summary>Tube of constant radius along a curve.</summary>
         public static Mesh BuildTube(Curve crv, double radius,
-            int nAlong, int nAround, Func<double, System.Drawing.Color> colorAt)
+            int nAlong, int nAround, Func<double, System.Drawing.Color> colorAt = null)
         {
             if (crv == null || radius <= 0) return null;
             // At least two stations along and three around are needed to form a closed ring of
