@@ -126,9 +126,9 @@ namespace ALNOVIO.GH.Components
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             base.Render(canvas, graphics, channel);
-            // The panel is drawn only on the Wires channel, so it paints once per frame rather
-            // than once per channel.
-            if (channel != GH_CanvasChannel.Wires) return;
+            // The panel is drawn only on the Objects channel, over the component body, so it
+            // paints once per frame rather than once per channel.
+            if (channel != GH_CanvasChannel.Objects) return;
             if (Owner == null) return;
 
             float x = Bounds.X + Pad;

@@ -141,9 +141,9 @@ namespace ALNOVIO.GH.Components
         protected override void Render(GH_Canvas canvas, Graphics g, GH_CanvasChannel channel)
         {
             base.Render(canvas, g, channel);
-            // Panel controls are drawn only once, on the Wires channel, after the base component
+            // Panel controls are drawn only once, on the Objects channel, after the base component
             // is painted.
-            if (channel != GH_CanvasChannel.Wires || Host == null) return;
+            if (channel != GH_CanvasChannel.Objects || Host == null) return;
 
             float x = Bounds.X + Pad;
             Header(g, "Render Mode", x, Bounds.Bottom - _panelH + 1);

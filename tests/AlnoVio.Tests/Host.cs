@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using GH_IO.Serialization;
+using Grasshopper.GUI;
+using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 
@@ -35,5 +41,36 @@ namespace ALNOVIO.GH.Tests
         public static List<T> Out<T>(GH_Component c, string name) => Out(c, name).Cast<T>().ToList();
 
         public static string[] Messages(GH_Component c, GH_RuntimeMessageLevel level) => c.RuntimeMessagesOf(level).ToArray();
+
+        /// <summary>Lays out the component's attributes at the origin, as the host example does.</summary>
+        public static GH_Attributes<GH_Component> Layout(GH_Component c)
+        {
+            c.Attributes.Pivot = PointF.Empty;
+            c.Attributes.PerformLayout();
+            return c.Attributes;
+        }
+
+        /// <summary>A private field of the attributes, such as a control's rectangle.</summary>
+        public static T Field<T>(object attributes, string name)
+            => (T)attributes.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(attributes);
+
+        /// <summary>A left mouse-down at the centre of r, after a fresh layout.</summary>
+        public static GH_ObjectResponse Click(GH_Component c, RectangleF r)
+        {
+            var attr = Layout(c);
+            using (var bmp = new Bitmap(1, 1))
+            using (var g = Graphics.FromImage(bmp))
+                return attr.RespondToMouseDown(new GH_Canvas(g),
+                    new GH_CanvasMouseEvent(MouseButtons.Left, new PointF(r.X + r.Width / 2, r.Y + r.Height / 2)));
+        }
+
+        /// <summary>Writes the state of one component and reads it into another, as saving and opening do.</summary>
+        public static T RoundTrip<T>(GH_Component saved, T opened) where T : GH_Component
+        {
+            var a = new GH_Archive();
+            saved.Write(a);
+            opened.Read(a);
+            return opened;
+        }
     }
 }
