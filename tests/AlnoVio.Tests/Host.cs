@@ -50,9 +50,12 @@ namespace ALNOVIO.GH.Tests
             return c.Attributes;
         }
 
-        /// <summary>A private field of the attributes, such as a control's rectangle.</summary>
-        public static T Field<T>(object attributes, string name)
-            => (T)attributes.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(attributes);
+        /// <summary>A private field of the attributes, such as a control's rectangle, after a fresh layout.</summary>
+        public static T Field<T>(GH_Attributes<GH_Component> attributes, string name)
+        {
+            Layout(attributes.Owner);
+            return (T)attributes.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(attributes);
+        }
 
         /// <summary>A left mouse-down at the centre of r, after a fresh layout.</summary>
         public static GH_ObjectResponse Click(GH_Component c, RectangleF r)
