@@ -136,8 +136,7 @@ namespace Grasshopper.Kernel
         {
             if (_scheduled.Count == 0) return false;
             DateTime due = _scheduled.Min(s => s.due);
-            var wait = due - DateTime.Now;
-            if (wait > TimeSpan.Zero) System.Threading.Thread.Sleep(wait);
+            while (DateTime.Now < due) System.Threading.Thread.Sleep(1);
             var now = DateTime.Now;
             var run = _scheduled.Where(s => s.due <= now).ToList();
             _scheduled.RemoveAll(s => s.due <= now);
