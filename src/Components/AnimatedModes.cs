@@ -272,6 +272,145 @@ namespace ALNOVIO.GH.Components
                 });
         }
 
+        /// <summary>
+        /// Light mode: each beam as a line between its deformed end nodes, and the deformed shell
+        /// as one mesh coloured by node. Both go to the outputs and the preview.
+        /// </summary>
+        private void BuildLight(CdbWrapper cdb, Dictionary<int, Point3d> nodes, Dictionary<int, SectionResultReader.NodeDisp> disp,
+            int divisor, int grp, Func<int, Point3d> pos, Func<int, Color> vcol, List<Line> lines, out Mesh mesh)
+        {
+            foreach (BeamSectionReader.BeamRec rec in BeamSectionReader.Read(cdb))
+            {
+                if (grp >= 0 && GroupHelper.GetGroup(rec.Nr, divisor) != grp) continue;
+                lines.Add(new Line(pos(rec.Node0), pos(rec.Node1)));
+            }
+            _lines.AddRange(lines);
+
+            mesh = ShellMesh(cdb, divisor, grp, pos, vcol);
+            // A null material draws the mesh with its vertex colours.
+            if (mesh != null) { _meshes.Add(mesh); _materials.Add(null); }
+        }
+
+        /// <summary>
+        /// Full mode: the section bodies of the beams, built as BeamView builds them with both end
+        /// frames moved by the displacements times factor, plus the deformed shell. Every mesh is
+        /// vertex-coloured by node; the returned mesh joins them all.
+        /// </summary>
+        private Mesh BuildFull(CdbWrapper cdb, Dictionary<int, Point3d> nodes, Dictionary<int, SectionResultReader.NodeDisp> disp,
+            int divisor, int grp, double factor, Func<int, Color> vcol)
+        {
+            List<BeamSectionReader.BeamRec> beams = BeamSectionReader.Read(cdb);
+
+            // node degree: 1 → an open cross-section end to cap
+            var degree = new Dictionary<int, int>();
+            foreach (BeamSectionReader.BeamRec b in beams)
+            {
+                degree.TryGetValue(b.Node0, out int d0); degree[b.Node0] = d0 + 1;
+                degree.TryGetValue(b.Node1, out int d1); degree[b.Node1] = d1 + 1;
+            }
+
+            // only read the section geometry for the sections actually used
+            var usedSections = new HashSet<int>();
+            foreach (BeamSectionReader.BeamRec rec in beams)
+            {
+                if (rec.StartSection > 0) usedSections.Add(rec.StartSection);
+                if (rec.EndSection   > 0) usedSections.Add(rec.EndSection);
+            }
+            Dictionary<int, SectionProfile> profileLookup = SectionGeometryReader.ReadAllProfiles(cdb, usedSections);
+
+            foreach (BeamSectionReader.BeamRec rec in beams)
+            {
+                if (grp >= 0 && GroupHelper.GetGroup(rec.Nr, divisor) != grp) continue;
+                if (!nodes.TryGetValue(rec.Node0, out Point3d p0) ||
+                    !nodes.TryGetValue(rec.Node1, out Point3d p1)) continue;
+                if (!profileLookup.TryGetValue(rec.StartSection, out SectionProfile startProf)) continue;
+                profileLookup.TryGetValue(rec.EndSection, out SectionProfile endProf);  // may be null → constant section
+
+                // Built on the undeformed axis, then each end plane is moved on its own, as in
+                // BeamView.
+                Plane framePlane = BeamFrame.Build(p0, p0, p1, rec.T);
+                Plane endPlane = new Plane(p1, framePlane.XAxis, framePlane.YAxis);
+                if (disp.TryGetValue(rec.Node0, out var d0)) framePlane = BeamFrame.Deform(framePlane, d0, factor);
+                if (disp.TryGetValue(rec.Node1, out var d1)) endPlane = BeamFrame.Deform(endPlane, d1, factor);
+
+                Mesh body = SectionProfile.ToMeshDirect(startProf, framePlane, endProf, endPlane);
+                if (body == null) continue;
+
+                // Every body vertex lies on one of the two end planes and takes that end node's
+                // colour; the faces blend between them along the beam.
+                Color c0 = vcol(rec.Node0), c1 = vcol(rec.Node1);
+                for (int i = 0; i < body.Vertices.Count; i++)
+                {
+                    Point3d v = body.Vertices[i];
+                    bool atStart = Math.Abs((v - framePlane.Origin) * framePlane.ZAxis) <= Math.Abs((v - endPlane.Origin) * endPlane.ZAxis);
+                    body.VertexColors.Add(atStart ? c0 : c1);
+                }
+                _meshes.Add(body);
+                _materials.Add(null);
+
+                // open end → closing cap in its end node's colour
+                if (degree.TryGetValue(rec.Node0, out int n0) && n0 == 1)
+                    AddCap(startProf.CapMesh(framePlane), c0);
+                if (degree.TryGetValue(rec.Node1, out int n1) && n1 == 1)
+                    AddCap((endProf ?? startProf).CapMesh(endPlane), c1);
+            }
+            // The preview draws _meshes only, so the caps join them there.
+            foreach (Mesh cap in _caps) { _meshes.Add(cap); _materials.Add(null); }
+
+            // The shell takes the same deformed positions as Light mode's Pos.
+            Point3d Moved(int n)
+            {
+                Point3d P = nodes.TryGetValue(n, out var v) ? v : Point3d.Origin;
+                if (disp.TryGetValue(n, out var d)) P += new Vector3d(d.Ux, d.Uy, d.Uz) * factor;
+                return P;
+            }
+            Mesh shell = ShellMesh(cdb, divisor, grp, Moved, vcol);
+            if (shell != null) { _meshes.Add(shell); _materials.Add(null); }
+
+            var all = new Mesh();
+            foreach (Mesh m in _meshes) all.Append(m);
+            return all.Faces.Count > 0 ? all : null;
+        }
+
+        private void AddCap(Mesh cap, Color col)
+        {
+            if (cap == null) return;
+            for (int i = 0; i < cap.Vertices.Count; i++) cap.VertexColors.Add(col);
+            _caps.Add(cap);
+        }
+
+        /// <summary>
+        /// The quads of 200/0 (group-filtered) as one mesh at pos(node), coloured by vcol(node);
+        /// null when there are none.
+        /// </summary>
+        private static unsafe Mesh ShellMesh(CdbWrapper cdb, int divisor, int grp, Func<int, Point3d> pos, Func<int, Color> vcol)
+        {
+            var mesh = new Mesh();
+            var vmap = new Dictionary<int, int>();
+            // One vertex per node, so neighbouring quads share their corners.
+            int Vertex(int n)
+            {
+                if (vmap.TryGetValue(n, out int idx)) return idx;
+                idx = mesh.Vertices.Add(pos(n));
+                mesh.VertexColors.Add(vcol(n));
+                vmap[n] = idx;
+                return idx;
+            }
+            foreach (var q in cdb.ReadAll<CQuad>(KwhQuads, KwlQuadData))
+            {
+                if (q.Nr <= 0) continue;
+                if (grp >= 0 && GroupHelper.GetGroup(q.Nr, divisor) != grp) continue;
+                // A fourth node of 0, or one repeating the third, makes the element a triangle.
+                if (q.Node[3] == 0 || q.Node[3] == q.Node[2])
+                    mesh.Faces.AddFace(Vertex(q.Node[0]), Vertex(q.Node[1]), Vertex(q.Node[2]));
+                else
+                    mesh.Faces.AddFace(Vertex(q.Node[0]), Vertex(q.Node[1]), Vertex(q.Node[2]), Vertex(q.Node[3]));
+            }
+            if (mesh.Faces.Count == 0) return null;
+            mesh.Normals.ComputeNormals();
+            return mesh;
+        }
+
         private void AdvanceMode(int n)
         {
             // Loop: wrap 0→1→...→n-1→0. Bounce: ping-pong 0↔n-1.
