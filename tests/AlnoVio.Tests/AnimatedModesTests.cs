@@ -57,15 +57,13 @@ namespace ALNOVIO.GH.Tests
             var c = Run(new AnimatedModes(), ("CDB", Model()), ("LC", new[] { 7 }));
             int solved = c.SolutionCount;
             Assert.Equal(GH_ObjectResponse.Handled, Click(c, Field<RectangleF>(Layout(c), "_playRect")));
-            Assert.True(Field<bool>(c, "PlayState"));
+            Assert.True(c.PlayState);
             Assert.Equal(solved + 1, c.SolutionCount);
             Assert.Equal(1, Out<int>(c, "Fr")[0]);
             double p1 = Out<double>(c, "P")[0];
 
-            // Past the 30 ms delay (the stand-in's own wait can wake a fraction of a millisecond
-            // early and run nothing), so at 0.5 Hz the phase grows by at least 0.015 and at most
-            // the 0.2 s cap allows.
-            System.Threading.Thread.Sleep(40);
+            // The scheduled solution runs after its 30 ms delay, so at 0.5 Hz the phase grows by
+            // at least 0.015 and at most what the 0.2 s cap allows.
             Assert.True(c.OnPingDocument().RunScheduledSolution());
             Assert.Equal(2, Out<int>(c, "Fr")[0]);
             double p2 = Out<double>(c, "P")[0];
@@ -81,7 +79,7 @@ namespace ALNOVIO.GH.Tests
             var c = Run(new AnimatedModes(), ("CDB", Model()), ("LC", new[] { 7 }), ("P", 0.5));
             int solved = c.SolutionCount;
             Assert.Equal(GH_ObjectResponse.Handled, Click(c, Field<RectangleF>(Layout(c), "_renderB")));
-            Assert.Equal(1, Field<int>(c, "RenderState"));
+            Assert.Equal(1, c.RenderState);
             Assert.Equal(solved + 1, c.SolutionCount);
 
             Assert.Empty(Out<Line>(c, "L"));
