@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
@@ -107,6 +109,131 @@ namespace ALNOVIO.GH.Components
             pManager.AddPointParameter("LabelPts", "LP", "Label anchor points", GH_ParamAccess.list);
             pManager.AddNumberParameter("Max", "Max", "Maximum value", GH_ParamAccess.item);
             pManager.AddNumberParameter("Min", "Min", "Minimum value", GH_ParamAccess.item);
+        }
+
+        protected override void SolveWithCdb(IGH_DataAccess DA, CdbWrapper cdb)
+        {
+            if (!GetLoadCase(DA, out int lc)) return;
+            double scale = 1.0;
+            DA.GetData(2, ref scale);
+            int groupFilter = -1;
+            DA.GetData(3, ref groupFilter);
+            var vs = new VisSettingsData { ColorMode = ColorModeState };
+            var customGrad = new List<Color>();
+            if (DA.GetDataList(4, customGrad) && customGrad.Count > 0) vs.CustomGradient = customGrad;
+            // Kept so the panel's gradient bar shows the colours of this solve.
+            VsState = vs;
+
+            // Stations per beam number as (X, value) of the selected force or stress component.
+            var stations = new Dictionary<int, List<(double x, double v)>>();
+            void AddStation(int nr, double x, double v)
+            {
+                if (!stations.TryGetValue(nr, out var st)) stations[nr] = st = new List<(double x, double v)>();
+                st.Add((x, v));
+            }
+            if (ResultState == 1)
+                foreach (CBeamStress s in cdb.ReadAll<CBeamStress>(KwhBeamStress, lc))
+                    AddStation(s.Nr, s.X, GetStressValue(s, ComponentState - 6));
+            else
+                foreach (CBeamForce f in cdb.ReadAll<CBeamForce>(KwhBeamForces, lc))
+                    AddStation(f.Nr, f.X, GetForceValue(f, ComponentState));
+
+            Dictionary<int, Point3d> nodes = NodeLookup.Build(cdb);
+            int divisor = GroupHelper.GetDivisor(cdb);
+            var beams = new List<(BeamSectionReader.BeamRec rec, Point3d p0, Point3d p1, List<(double x, double v)> st)>();
+            foreach (BeamSectionReader.BeamRec rec in BeamSectionReader.Read(cdb))
+            {
+                if (groupFilter >= 0 && GroupHelper.GetGroup(rec.Nr, divisor) != groupFilter) continue;
+                if (!nodes.TryGetValue(rec.Node0, out Point3d p0) ||
+                    !nodes.TryGetValue(rec.Node1, out Point3d p1)) continue;
+                // A band needs two stations, and a zero-length beam has no axis to map X onto.
+                if (!stations.TryGetValue(rec.Nr, out var st) || st.Count < 2 || p0.DistanceTo(p1) < 1e-9) continue;
+                // Sorting by X keeps the outline and the fill strips in station order.
+                beams.Add((rec, p0, p1, st.OrderBy(s => s.x).ToList()));
+            }
+
+            // Global range of the drawn stations, shared by the colours and the legend; with no
+            // stations it falls back to 0..1.
+            double rMin = double.MaxValue, rMax = double.MinValue;
+            foreach (var b in beams)
+                foreach (var s in b.st) { rMin = Math.Min(rMin, s.v); rMax = Math.Max(rMax, s.v); }
+            bool any = beams.Count > 0;
+            if (!any) { rMin = 0; rMax = 1; }
+
+            var meshes = new List<Mesh>();
+            var outlines = new List<Curve>();
+            var labels = new List<string>();
+            var labelPts = new List<Point3d>();
+            foreach (var (rec, p0, p1, st) in beams)
+            {
+                // The plane's X is local y and its Y is local z (BeamFrame.Build).
+                Plane frame = BeamFrame.Build(p0, p0, p1, rec.T);
+                Vector3d dir = PlotDirState == 1 ? -frame.YAxis
+                             : PlotDirState == 2 ? frame.XAxis
+                             : PlotDirState == 3 ? -frame.XAxis
+                             : frame.YAxis;
+                double len = p0.DistanceTo(p1);
+                var baseP = new List<Point3d>(st.Count);
+                var tipP = new List<Point3d>(st.Count);
+                foreach (var (x, v) in st)
+                {
+                    // X is the position along the beam, mapped over the length between its end
+                    // nodes; the clamp keeps stations outside 0..L on the beam's ends.
+                    Point3d pt = p0 + (p1 - p0) * Math.Max(0.0, Math.Min(1.0, x / len));
+                    Point3d tip = pt + dir * (v * scale);
+                    baseP.Add(pt);
+                    tipP.Add(tip);
+                    if (ShowValuesState)
+                    {
+                        labels.Add(v.ToString("0.###"));
+                        labelPts.Add(tip);
+                    }
+                }
+
+                // Out along the base and back along the tips, closed on the first base point.
+                var outline = new Polyline(baseP);
+                for (int k = tipP.Count - 1; k >= 0; k--) outline.Add(tipP[k]);
+                outline.Add(baseP[0]);
+                outlines.Add(outline.ToPolylineCurve());
+
+                if (FilledState)
+                {
+                    var m = new Mesh();
+                    for (int k = 0; k < st.Count; k++)
+                    {
+                        m.Vertices.Add(baseP[k]);
+                        m.Vertices.Add(tipP[k]);
+                        // Base and tip share the station's colour, so the fill changes colour
+                        // only along the beam.
+                        Color col = vs.GetColor(st[k].v, rMin, rMax);
+                        m.VertexColors.Add(col);
+                        m.VertexColors.Add(col);
+                    }
+                    // Station k owns vertices 2k (base) and 2k+1 (tip); each quad spans two
+                    // consecutive stations.
+                    for (int k = 0; k < st.Count - 1; k++)
+                        m.Faces.AddFace(2 * k, 2 * k + 1, 2 * k + 3, 2 * k + 2);
+                    m.Normals.ComputeNormals();
+                    meshes.Add(m);
+                }
+            }
+
+            string label = ForceNames[Math.Max(0, Math.Min(ComponentState, ForceNames.Length - 1))];
+            HasLegend = any;
+            LegendMin = rMin;
+            LegendMax = rMax;
+            LegendLabel = label;
+
+            DA.SetDataList(0, meshes);
+            DA.SetDataList(1, outlines);
+            DA.SetDataList(2, labels);
+            DA.SetDataList(3, labelPts);
+            // Max and Min stay empty when no beam was drawn.
+            DA.SetData(4, any ? (object)rMax : null);
+            DA.SetData(5, any ? (object)rMin : null);
+            if (!any)
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"No beams with results for LC {lc}.");
+            Message = $"{beams.Count} beams · {label}";
         }
 
         private static readonly string[] ForceNames =

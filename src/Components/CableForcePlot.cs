@@ -97,6 +97,113 @@ namespace ALNOVIO.GH.Components
             pManager.AddPointParameter("Points", "Pt", "Label anchor points (feed Value Tags)", GH_ParamAccess.list);
         }
 
+        protected override unsafe void SolveWithCdb(IGH_DataAccess DA, Core.CdbWrapper cdb)
+        {
+            if (!GetLoadCase(DA, out int lc)) return;
+            int groupFilter = -1;
+            DA.GetData(2, ref groupFilter);
+            var vs = new Core.VisSettingsData { ColorMode = ColorModeState };
+            var customGrad = new List<Color>();
+            if (DA.GetDataList(3, customGrad) && customGrad.Count > 0) vs.CustomGradient = customGrad;
+            // Kept so the panel's gradient bar shows the colours of this solve.
+            VsState = vs;
+
+            // Preview lists are rebuilt on every solve, so nothing of an earlier one is drawn again.
+            _cableLines.Clear();
+            _fillMeshes.Clear();
+            _outlines.Clear();
+            _tags.Clear();
+            _bbox = BoundingBox.Empty;
+
+            bool truss = SourceState == 1;
+            var nodes = Core.NodeLookup.Build(cdb);
+            int divisor = Core.GroupHelper.GetDivisor(cdb);
+            // Cable and truss records share one layout; only their end nodes are needed here.
+            var ends = new List<(int nr, int a, int b)>();
+            if (truss)
+                foreach (var t in cdb.ReadAll<Core.CdbRecords.CTruss>(Core.CdbRecords.KwhTruss, 0)) ends.Add((t.Nr, t.Node[0], t.Node[1]));
+            else
+                foreach (var c in cdb.ReadAll<Core.CdbRecords.CCable>(Core.CdbRecords.KwhCable, 0)) ends.Add((c.Nr, c.Node[0], c.Node[1]));
+            var elems = new Dictionary<int, (Point3d, Point3d)>();
+            foreach (var (nr, a, b) in ends)
+            {
+                if (nr <= 0) continue;
+                if (groupFilter >= 0 && Core.GroupHelper.GetGroup(nr, divisor) != groupFilter) continue;
+                if (!nodes.TryGetValue(a, out var pa) || !nodes.TryGetValue(b, out var pb)) continue;
+                elems[nr] = (pa, pb);
+            }
+            string kind = truss ? "truss" : "cable";
+            // The solve goes on with nothing to draw, so the outputs, legend and Message of an
+            // earlier solve do not linger.
+            if (elems.Count == 0)
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"No {kind} elements found.");
+            var forces = ReadAxialForces(cdb, truss ? Core.CdbRecords.KwhTrussForces : Core.CdbRecords.KwhCableForces, lc, elems);
+
+            // Global range of NX, shared by the colours and the legend; with no forces it falls
+            // back to 0..1.
+            double lo = double.MaxValue, hi = double.MinValue, maxAmp = 0.0;
+            foreach (double v in forces.Values)
+            {
+                lo = Math.Min(lo, v); hi = Math.Max(hi, v);
+                maxAmp = Math.Max(maxAmp, Math.Abs(v));
+            }
+            if (lo > hi) { lo = 0; hi = 1; }
+            foreach (var (pa, pb) in elems.Values)
+            {
+                _cableLines.Add(new Line(pa, pb));
+                _bbox.Union(pa); _bbox.Union(pb);
+            }
+            double diag = _bbox.Diagonal.Length;
+            if (diag < 1e-6) diag = 1.0;
+            // As in DSLN View, the largest |NX| sits ScaleState·0.25 of the model diagonal off its
+            // cable: 50% on a 20-unit model puts it 2.5 away.
+            double amp = maxAmp > 1e-12 ? ScaleState * 0.25 * diag / maxAmp : 0.0;
+
+            var values = new List<double>();
+            var labels = new List<string>();
+            var points = new List<Point3d>();
+            foreach (var e in elems)
+            {
+                // An element without a result keeps its line but gets no diagram.
+                if (!forces.TryGetValue(e.Key, out double nx)) continue;
+                var (pa, pb) = e.Value;
+                Vector3d off = PlotDirection(pb - pa) * (nx * amp);
+                Point3d ta = pa + off, tb = pb + off;
+                if (FillState)
+                {
+                    var m = new Mesh();
+                    m.Vertices.Add(pa); m.Vertices.Add(pb); m.Vertices.Add(tb); m.Vertices.Add(ta);
+                    Color col = vs.GetColor(nx, lo, hi);
+                    for (int k = 0; k < 4; k++) m.VertexColors.Add(col);
+                    m.Faces.AddFace(0, 1, 2, 3);
+                    m.Normals.ComputeNormals();
+                    _fillMeshes.Add(m);
+                }
+                else
+                    _outlines.Add(new Polyline(new[] { pa, pb, tb, ta, pa }));
+                _bbox.Union(ta); _bbox.Union(tb);
+
+                // The label sits at the middle of the band's outer edge.
+                Point3d mid = ta + (tb - ta) * 0.5;
+                string txt = nx.ToString("0.###");
+                values.Add(nx);
+                labels.Add(txt);
+                points.Add(mid);
+                if (ValuesState) _tags.Add((mid, txt));
+            }
+
+            HasLegend = values.Count > 0;
+            LegendMin = lo;
+            LegendMax = hi;
+
+            DA.SetData(0, $"{elems.Count} {kind} elements, {values.Count} with NX"
+                          + (HasLegend ? $" | {LegendLabel} {lo:0.###}..{hi:0.###}" : ""));
+            DA.SetDataList(1, values);
+            DA.SetDataList(2, labels);
+            DA.SetDataList(3, points);
+            Message = $"{values.Count} {SourceNames[truss ? 1 : 0]} · LC {lc}";
+        }
+
         // Plane from +Z, falling back +Y, +X for a vertical axis, perpendicular re-crossed
         // (no surface normal to anchor on for a line).
         private Vector3d PlotDirection(Vector3d axis)
