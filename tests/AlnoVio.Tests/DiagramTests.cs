@@ -13,14 +13,6 @@ namespace ALNOVIO.GH.Tests
     /// <summary>Beam Diagram and Cable Force Plot, each on a CDB the test writes.</summary>
     public unsafe class DiagramTests
     {
-        /// <summary>Sets the component's panel state fields, as the panel's clicks do.</summary>
-        static T With<T>(T c, params (string field, object value)[] state)
-        {
-            foreach (var (f, v) in state)
-                typeof(T).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(c, v);
-            return c;
-        }
-
         /// <summary>Beam 10001 along X (L 4) and beam 20001 along Y (L 4), My at their stations.</summary>
         static string Beams()
         {
@@ -52,14 +44,14 @@ namespace ALNOVIO.GH.Tests
             Assert.Equal(Color.FromArgb(255, 127, 127), m[0].VertexColors[0]);
             Assert.Equal(Color.FromArgb(0, 0, 255), m[0].VertexColors[2]);
             Assert.Empty(Out(c, "L"));
-            Assert.True(Field<bool>(c, "HasLegend"));
+            Assert.True(c.HasLegend);
             Assert.Equal("2 beams · My", c.Message);
         }
 
         [Fact]
         public void BeamDiagramStressesFilterGroupAlongMinusYWithValues()
         {
-            var c = With(new BeamDiagram(), ("ResultState", 1), ("ComponentState", 9), ("PlotDirState", 3), ("ShowValuesState", true), ("FilledState", false));
+            var c = new BeamDiagram { ResultState = 1, ComponentState = 9, PlotDirState = 3, ShowValuesState = true, FilledState = false };
             Run(c, ("CDB", Beams()), ("LC", 1), ("PS", 0.5), ("Grp", 2));
             // Beam 20001 runs along +Y, so its local y is -X and -y is +X.
             Assert.Equal(new[] { "5", "7" }, Out<string>(c, "L"));
@@ -74,7 +66,7 @@ namespace ALNOVIO.GH.Tests
             var c = Run(new BeamDiagram(), ("CDB", Beams()), ("LC", 1));
             int n = c.SolutionCount;
             Assert.Equal(GH_ObjectResponse.Handled, Click(c, Field<RectangleF[]>(Layout(c), "_resultRects")[1]));
-            Assert.Equal((1, 9), (Field<int>(c, "ResultState"), Field<int>(c, "ComponentState")));
+            Assert.Equal((1, 9), (c.ResultState, c.ComponentState));
             Assert.True(c.SolutionCount > n);
             Assert.Equal(new[] { 7.0, 5.0 }, new[] { Out<double>(c, "Max")[0], Out<double>(c, "Min")[0] });
             Assert.Equal("1 beams · SigV", c.Message);
@@ -115,7 +107,7 @@ namespace ALNOVIO.GH.Tests
         [Fact]
         public void CableForcePlotTrussGroupOutlineWithTags()
         {
-            var c = With(new CableForcePlot(), ("SourceState", 1), ("FillState", false), ("ValuesState", true), ("PlotDirState", 2));
+            var c = new CableForcePlot { SourceState = 1, FillState = false, ValuesState = true, PlotDirState = 2 };
             Run(c, ("CDB", Cables()), ("LC", 1), ("Grp", 1));
             Assert.Equal(new[] { 8.0 }, Out<double>(c, "NX"));
             // Truss 10001 runs (0,0,0) → (6,8,0); +Y is Z × axis, (-0.8, 0.6, 0), 1.25 off.
@@ -132,7 +124,7 @@ namespace ALNOVIO.GH.Tests
             var c = Run(new CableForcePlot(), ("CDB", Cables()), ("LC", 1));
             int n = c.SolutionCount;
             Assert.Equal(GH_ObjectResponse.Handled, Click(c, Field<RectangleF[]>(Layout(c), "_srcRects")[1]));
-            Assert.Equal(1, Field<int>(c, "SourceState"));
+            Assert.Equal(1, c.SourceState);
             Assert.True(c.SolutionCount > n);
             Assert.Equal(new[] { 8.0, 9.0 }, Out<double>(c, "NX"));
             Assert.Equal("2 Truss · LC 1", c.Message);

@@ -36,6 +36,9 @@ namespace ALNOVIO.GH.Tests
         [InlineData(typeof(BeamView))]
         [InlineData(typeof(TendonView))]
         [InlineData(typeof(ValueTags))]
+        [InlineData(typeof(BeamDiagram))]
+        [InlineData(typeof(CableForcePlot))]
+        [InlineData(typeof(AnimatedModes))]
         public void WriteThenReadKeepsEverySavedField(Type type)
         {
             var saved = (GH_Component)Activator.CreateInstance(type);
