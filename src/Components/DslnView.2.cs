@@ -450,6 +450,186 @@ namespace ALNOVIO.GH.Components
             public bool HasF, HasM;
         }
 
+        protected override unsafe void SolveWithCdb(IGH_DataAccess DA, CdbWrapper cdb)
+        {
+            int lc = 1; DA.GetData(1, ref lc);
+            double defScale = 1.0; DA.GetData(2, ref defScale);
+            int grp = -1; DA.GetData(3, ref grp);
+            double rs = 0.01; DA.GetData(4, ref rs);
+
+            // Preview lists are rebuilt on every solve, so nothing of an earlier solve is drawn
+            // again.
+            _meshes.Clear(); _materials.Clear(); _caps.Clear(); _capMaterials.Clear();
+            _beamLines.Clear(); _springLines.Clear(); _cableLines.Clear(); _trussLines.Clear();
+            _tendonCurves.Clear(); _constraintLines.Clear(); _supportPts.Clear();
+            _reactions.Clear(); _featureEdges.Clear();
+            _bbox = BoundingBox.Empty;
+
+            // SupportFinder reads the node table as well, so the nodes come from it rather than
+            // from a second read of 20/0.
+            HashSet<int> supported = SupportFinder.Build(cdb, out var nodes);
+            var a = new NodeScope { nodes = nodes, owner = this, defScale = defScale, grp = grp, divisor = GroupHelper.GetDivisor(cdb) };
+            // The load case's node records hold both the displacements and the support reactions.
+            if (DeformState || ShowReactions) a.disp = SectionResultReader.ReadDisplacements(cdb, lc);
+
+            // Type colour, or the material's palette colour; transparency is the inverse of
+            // opacity, as in Beam View.
+            Rhino.Display.DisplayMaterial Material(Color type, int mat) =>
+                new Rhino.Display.DisplayMaterial(ColourByState == 1
+                    ? MatPalette[((mat % MatPalette.Length) + MatPalette.Length) % MatPalette.Length] : type)
+                { Transparency = 1.0 - OpacityState };
+
+            // Springs, cables and trusses are lines between their two nodes; one with an unknown
+            // node is skipped.
+            void ElementLine(int nr, int n0, int n1, List<Line> into)
+            {
+                if (nr <= 0 || !InGroup(nr, ref a) || !nodes.ContainsKey(n0) || !nodes.ContainsKey(n1)) return;
+                into.Add(new Line(NodePosition(n0, ref a), NodePosition(n1, ref a)));
+            }
+
+            int nBeams = 0, nQuads = 0, nConstraints = 0;
+            if (ShowBeams)
+            {
+                List<BeamSectionReader.BeamRec> beams = BeamSectionReader.Read(cdb);
+                // node degree: 1 → an open section end that gets a cap, as in Beam View
+                var degree = new Dictionary<int, int>();
+                var usedSections = new HashSet<int>();
+                foreach (BeamSectionReader.BeamRec b in beams)
+                {
+                    degree.TryGetValue(b.Node0, out int d0); degree[b.Node0] = d0 + 1;
+                    degree.TryGetValue(b.Node1, out int d1); degree[b.Node1] = d1 + 1;
+                    usedSections.Add(b.StartSection); usedSections.Add(b.EndSection);
+                }
+                // The section geometry is read only when the beams are drawn as bodies.
+                Dictionary<int, SectionProfile> profiles = BeamSections
+                    ? SectionGeometryReader.ReadAllProfiles(cdb, usedSections) : new Dictionary<int, SectionProfile>();
+                foreach (BeamSectionReader.BeamRec b in beams)
+                {
+                    if (!InGroup(b.Nr, ref a) || !nodes.ContainsKey(b.Node0) || !nodes.ContainsKey(b.Node1)) continue;
+                    Point3d p0 = NodePosition(b.Node0, ref a), p1 = NodePosition(b.Node1, ref a);
+                    nBeams++;
+                    // Without a start profile there is no body to build, so the beam is drawn as
+                    // its axis; a missing end profile keeps the start section along the beam.
+                    if (!profiles.TryGetValue(b.StartSection, out SectionProfile sp)) { _beamLines.Add(new Line(p0, p1)); continue; }
+                    profiles.TryGetValue(b.EndSection, out SectionProfile ep);
+                    Plane pa = BeamFrame.Build(p0, p0, p1, b.T);
+                    // The end plane reuses the start plane's axes, so the body does not twist.
+                    Plane pb = new Plane(p1, pa.XAxis, pa.YAxis);
+                    Mesh body = SectionProfile.ToMeshDirect(sp, pa, ep, pb);
+                    if (body == null) { _beamLines.Add(new Line(p0, p1)); continue; }
+                    Rhino.Display.DisplayMaterial mat = Material(ColBeam, sp.Material);
+                    _meshes.Add(body); _materials.Add(mat);
+                    // Caps close the open ends; each goes in with its material so the two cap
+                    // lists stay parallel.
+                    Mesh cap;
+                    if (degree[b.Node0] == 1 && (cap = sp.CapMesh(pa)) != null) { _caps.Add(cap); _capMaterials.Add(mat); }
+                    if (degree[b.Node1] == 1 && (cap = (ep ?? sp).CapMesh(pb)) != null) { _caps.Add(cap); _capMaterials.Add(mat); }
+                }
+            }
+
+            if (ShowQuads)
+            {
+                // One mesh per material when colouring by material, and per thickness when
+                // thickened; within a mesh, quads that share a node share its vertex.
+                var scopes = new Dictionary<(int mat, float t), QuadMeshScope>();
+                foreach (var q in cdb.ReadAll<CdbRecords.CQuad>(CdbRecords.KwhQuads, CdbRecords.KwlQuadData))
+                {
+                    if (q.Nr <= 0 || !InGroup(q.Nr, ref a)) continue;
+                    var key = (ColourByState == 1 ? q.Mat : 0, QuadThickness ? q.Thick[0] : 0f);
+                    if (!scopes.TryGetValue(key, out QuadMeshScope b))
+                        scopes[key] = b = new QuadMeshScope { vmap = new Dictionary<int, int>(), qm = new Mesh() };
+                    // A fourth node of 0, or one repeating the third, makes the element a triangle.
+                    if (q.Node[3] == 0 || q.Node[3] == q.Node[2])
+                        b.qm.Faces.AddFace(VertexIndex(q.Node[0], ref a, ref b), VertexIndex(q.Node[1], ref a, ref b),
+                                           VertexIndex(q.Node[2], ref a, ref b));
+                    else
+                        b.qm.Faces.AddFace(VertexIndex(q.Node[0], ref a, ref b), VertexIndex(q.Node[1], ref a, ref b),
+                                           VertexIndex(q.Node[2], ref a, ref b), VertexIndex(q.Node[3], ref a, ref b));
+                    nQuads++;
+                }
+                foreach (var s in scopes)
+                {
+                    Mesh m = s.Value.qm;
+                    m.Normals.ComputeNormals();
+                    // The quads' plane is their mid-surface, so half the thickness goes to each
+                    // side.
+                    if (QuadThickness) m = MeshUtil.Thicken(m, s.Key.t / 2, -s.Key.t / 2);
+                    _meshes.Add(m); _materials.Add(Material(ColQuad, s.Key.mat));
+                }
+            }
+
+            if (ShowSprings)
+                foreach (var s in cdb.ReadAll<CdbRecords.CSpring>(CdbRecords.KwhSpring, 0))
+                    ElementLine(s.Nr, s.Node[0], s.Node[1], _springLines);
+            if (ShowCables)
+                foreach (var c in cdb.ReadAll<CdbRecords.CCable>(CdbRecords.KwhCable, 0))
+                    ElementLine(c.Nr, c.Node[0], c.Node[1], _cableLines);
+            if (ShowTrusses)
+                foreach (var t in cdb.ReadAll<CdbRecords.CTruss>(CdbRecords.KwhTruss, 0))
+                    ElementLine(t.Nr, t.Node[0], t.Node[1], _trussLines);
+
+            if (ShowTendons)
+                foreach (TendonReader.TendonRec t in TendonReader.Read(cdb))
+                {
+                    Curve tc = TendonReader.BuildCurve(cdb, t.TndGeo);
+                    if (tc != null) _tendonCurves.Add(tc);
+                }
+
+            if (ShowConstraints)
+                foreach (var k in cdb.ReadAll<CdbRecords.CNodeKin>(CdbRecords.KwhKinConstraints, 0))
+                {
+                    if (k.Nr <= 0 || !nodes.ContainsKey(k.Nr)) continue;
+                    nConstraints++;
+                    // A reference node of 0 is not in the node table, so it draws no line.
+                    for (int i = 0; i < 2; i++)
+                        if (nodes.ContainsKey(k.Kr[i]))
+                            _constraintLines.Add(new Line(NodePosition(k.Nr, ref a), NodePosition(k.Kr[i], ref a)));
+                }
+
+            if (ShowSupports)
+                foreach (int n in supported) _supportPts.Add(NodePosition(n, ref a));
+
+            if (ShowReactions)
+                foreach (var r in a.disp)
+                {
+                    // Only supported nodes carry reactions; the arrows are scaled by the Reaction
+                    // Scale, e.g. 100 kN at 0.01 gives an arrow of length 1.
+                    if (!supported.Contains(r.Key)) continue;
+                    var f = new Vector3d(r.Value.Px, r.Value.Py, r.Value.Pz);
+                    var m = new Vector3d(r.Value.Mx, r.Value.My, r.Value.Mz);
+                    Point3d o = NodePosition(r.Key, ref a);
+                    _reactions.Add(new ReactionViz
+                    {
+                        O = o, FTip = o + f * rs, MTip = o + m * rs,
+                        Fmag = f.Length, Mmag = m.Length, HasF = f.Length > 0, HasM = m.Length > 0,
+                    });
+                }
+
+            // crease / boundary edges for the Edges: Feature mode
+            if (EdgesState == 1) _featureEdges.AddRange(MeshUtil.FeatureEdges(_meshes));
+
+            foreach (Mesh m in _meshes) _bbox.Union(m.GetBoundingBox(false));
+            foreach (List<Line> list in new[] { _beamLines, _springLines, _cableLines, _trussLines, _constraintLines })
+                foreach (Line ln in list) { _bbox.Union(ln.From); _bbox.Union(ln.To); }
+            foreach (Curve cv in _tendonCurves) _bbox.Union(cv.GetBoundingBox(false));
+            foreach (Point3d p in _supportPts) _bbox.Union(p);
+            foreach (ReactionViz r in _reactions) { _bbox.Union(r.FTip); _bbox.Union(r.MTip); }
+
+            // Only the kinds that were read are counted.
+            var parts = new List<string> { nodes.Count + " nodes" };
+            foreach (var (on, n, what) in new[]
+            {
+                (ShowBeams, nBeams, "beams"), (ShowQuads, nQuads, "quads"), (ShowCables, _cableLines.Count, "cables"),
+                (ShowTrusses, _trussLines.Count, "trusses"), (ShowSprings, _springLines.Count, "springs"),
+                (ShowTendons, _tendonCurves.Count, "tendons"), (ShowConstraints, nConstraints, "constraints"),
+                (ShowSupports, _supportPts.Count, "supports"), (ShowReactions, _reactions.Count, "reactions"),
+            })
+                if (on) parts.Add(n + " " + what);
+            DA.SetData(0, string.Join(", ", parts));
+            int elements = nBeams + nQuads + _cableLines.Count + _trussLines.Count + _springLines.Count;
+            Message = elements + " elements" + (DeformState ? $" · LC {lc} ×{defScale:0.##}" : "");
+        }
+
         public override void DrawViewportMeshes(IGH_PreviewArgs args)
         {
             if (Hidden || Locked)
