@@ -10,6 +10,9 @@ using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 
+// The host solves one component at a time, as the canvas does.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ALNOVIO.GH.Tests
 {
     /// <summary>Runs a component as the stand-in host does: inputs set, solved in a document, outputs read.</summary>
@@ -56,6 +59,10 @@ namespace ALNOVIO.GH.Tests
             Layout(attributes.Owner);
             return (T)attributes.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(attributes);
         }
+
+        /// <summary>A private field of the component, such as a preview list.</summary>
+        public static T Field<T>(GH_Component c, string name)
+            => (T)c.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
 
         /// <summary>A left mouse-down at the centre of r, after a fresh layout.</summary>
         public static GH_ObjectResponse Click(GH_Component c, RectangleF r)

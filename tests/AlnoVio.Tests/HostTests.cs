@@ -39,6 +39,8 @@ namespace ALNOVIO.GH.Tests
         [InlineData(typeof(BeamDiagram))]
         [InlineData(typeof(CableForcePlot))]
         [InlineData(typeof(AnimatedModes))]
+        [InlineData(typeof(ModelView))]
+        [InlineData(typeof(DslnView))]
         public void WriteThenReadKeepsEverySavedField(Type type)
         {
             var saved = (GH_Component)Activator.CreateInstance(type);
