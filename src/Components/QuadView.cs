@@ -11,6 +11,10 @@ using ALNOVIO.GH.Core;
 
 namespace ALNOVIO.GH.Components
 {
+    /// <summary>Quad View's render modes, numbered as QuadView.ModeState and the panel's
+    /// ModeNames count them.</summary>
+    internal enum ViewMode { Mesh = 0, Displacement = 1, Forces = 2, Stresses = 3 }
+
     public class QuadView : AlnovioResultsComponent
     {
         internal int ModeState = 0;          // panel: 0 mesh, 1 displacement, 2 forces, 3 stresses
@@ -158,6 +162,251 @@ namespace ALNOVIO.GH.Components
             pManager.AddPointParameter("Points", "Pt", "Per-quad centroid for the labels", GH_ParamAccess.list);
             pManager.AddPointParameter("Max", "Mx", "Location of the maximum value", GH_ParamAccess.item);
             pManager.AddPointParameter("Min", "Mn", "Location of the minimum value", GH_ParamAccess.item);
+        }
+
+        // ── solve ──
+
+        protected override unsafe void SolveWithCdb(IGH_DataAccess DA, CdbWrapper cdb)
+        {
+            if (!GetLoadCase(DA, out int lc)) return;
+            int grp = -1;
+            DA.GetData(2, ref grp);
+            double defScale = 1.0;
+            DA.GetData(3, ref defScale);
+            var vs = new VisSettingsData { ColorMode = ColorModeState };
+            // A wired gradient overrides the panel preset; an empty list keeps the preset.
+            var customGrad = new List<Color>();
+            if (DA.GetDataList(4, customGrad) && customGrad.Count > 0) vs.CustomGradient = customGrad;
+            // Kept so the panel's gradient bar shows the colours of this solve.
+            VsState = vs;
+
+            // Preview lists are rebuilt on every solve, so nothing from an earlier solve is drawn.
+            _meshes.Clear(); _materials.Clear(); _featureEdges.Clear();
+            _isoLines.Clear(); _isoLabels.Clear();
+            _bbox = BoundingBox.Empty;
+
+            // Out-of-range states count as Mesh mode, as in ModeName and BuildTagOutputs.
+            int mode = ModeState >= 1 && ModeState <= 3 ? ModeState : 0;
+            int divisor = GroupHelper.GetDivisor(cdb);
+            var st = new MeshBuildState
+            {
+                nodes = NodeLookup.Build(cdb),
+                // Displacements are needed for the deformed shape and for the displacement colours.
+                disp = DeformState || mode == 1 ? SectionResultReader.ReadDisplacements(cdb, lc) : null,
+                defScale = defScale,
+                vmap = new Dictionary<int, int>(),
+                mesh = new Mesh(),
+                vnode = new List<int>(),
+            };
+
+            // One face per quad, in read order, so face fi of the mesh is quads[fi].
+            var quads = new List<CdbRecords.CQuad>();
+            foreach (var q in cdb.ReadAll<CdbRecords.CQuad>(CdbRecords.KwhQuads, CdbRecords.KwlQuadData))
+            {
+                if (q.Nr <= 0) continue;
+                if (grp >= 0 && GroupHelper.GetGroup(q.Nr, divisor) != grp) continue;
+                // A fourth node of 0, or one repeating the third, makes the element a triangle.
+                bool tri = q.Node[3] == 0 || q.Node[3] == q.Node[2];
+                int a = VertexFor(q.Node[0], ref st), b = VertexFor(q.Node[1], ref st), c = VertexFor(q.Node[2], ref st);
+                if (tri) st.mesh.Faces.AddFace(a, b, c);
+                else st.mesh.Faces.AddFace(a, b, c, VertexFor(q.Node[3], ref st));
+                quads.Add(q);
+            }
+            if (quads.Count == 0)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No quad elements (kwh 200) found.");
+                return;
+            }
+            Mesh mesh = st.mesh;
+
+            // Values: faceVal per face (forces, stresses), vval per mesh vertex (displacement, and
+            // the node averages of faceVal that the isolines follow).
+            var faceVal = new List<double>();
+            var vval = new double[mesh.Vertices.Count];
+            double vmin = double.MaxValue, vmax = double.MinValue;
+            int comp = ComponentState;
+            // The panel counts the fibres Top, Bot, Mid; DerivedQuadStress takes bottom 0, top 1, mid 2.
+            int fs = Math.Max(0, Math.Min(FibreState, FibreNames.Length - 1));
+            int fibre = fs == 0 ? 1 : fs == 1 ? 0 : 2;
+            if (mode == 1)
+            {
+                // A node without a displacement result counts as 0.
+                for (int i = 0; i < vval.Length; i++)
+                    vval[i] = st.disp.TryGetValue(st.vnode[i], out var d) ? d.Magnitude : 0.0;
+            }
+            else if (mode >= 2)
+            {
+                var res = mode == 2 ? SectionResultReader.ReadQuadForces(cdb, lc, comp)
+                                    : SectionResultReader.ReadQuadStress(cdb, lc, comp);
+                Dictionary<int, (double, double, double, double, double, double)> all = null;
+                var sum = new double[vval.Length];
+                var cnt = new int[vval.Length];
+                for (int fi = 0; fi < quads.Count; fi++)
+                {
+                    var q = quads[fi];
+                    // A quad with no stress record has its stress derived from its forces and
+                    // thickness; a quad with no result at all counts as 0.
+                    if (!res.TryGetValue(q.Nr, out double v) && mode == 3)
+                    {
+                        if (all == null) all = SectionResultReader.ReadQuadForcesAll(cdb, lc);
+                        if (all.TryGetValue(q.Nr, out var f))
+                            v = SectionResultReader.DerivedQuadStress(f, q.Thick[0], comp, fibre);
+                    }
+                    faceVal.Add(v);
+                    var mf = mesh.Faces[fi];
+                    foreach (int vi in mf.IsQuad ? new[] { mf.A, mf.B, mf.C, mf.D } : new[] { mf.A, mf.B, mf.C })
+                    { sum[vi] += v; cnt[vi]++; }
+                }
+                for (int i = 0; i < vval.Length; i++) vval[i] = cnt[i] > 0 ? sum[i] / cnt[i] : 0.0;
+            }
+            if (mode == 1) foreach (double v in vval) { vmin = Math.Min(vmin, v); vmax = Math.Max(vmax, v); }
+            else foreach (double v in faceVal) { vmin = Math.Min(vmin, v); vmax = Math.Max(vmax, v); }
+            // With no values the bounds are still inverted; 0..1 keeps the legend and colours defined.
+            if (vmin > vmax) { vmin = 0; vmax = 1; }
+
+            int levels = LevelCount();
+            Color ColorOf(double v)
+            {
+                if (FillState != 1) return vs.GetColor(v, vmin, vmax);
+                // Banded: every value in a band takes the band's colour, the lowest band the
+                // gradient's start and the highest its end.
+                double t = vmax - vmin < 1e-20 ? 0.5 : (v - vmin) / (vmax - vmin);
+                int k = Math.Max(0, Math.Min(levels - 1, (int)Math.Floor(t * levels)));
+                return vs.GetColor((double)k / (levels - 1));
+            }
+
+            // Displacement colours the shared vertices, so the colours blend across faces. The
+            // other modes give each face its own corners (AppendFace) and one colour, in quad order.
+            Mesh cm;
+            if (mode == 1)
+            {
+                cm = mesh;
+                foreach (double v in vval) cm.VertexColors.Add(ColorOf(v));
+            }
+            else
+            {
+                cm = new Mesh();
+                for (int fi = 0; fi < mesh.Faces.Count; fi++)
+                {
+                    var q = quads[fi];
+                    // Mesh mode: SOFiSTiK blue, or a palette colour by material or by group.
+                    int key = MeshColorState == 1 ? q.Mat : GroupHelper.GetGroup(q.Nr, divisor);
+                    Color col = mode >= 2 ? ColorOf(faceVal[fi])
+                        : MeshColorState == 1 || MeshColorState == 2 ? Palette[((key % Palette.Length) + Palette.Length) % Palette.Length]
+                        : SofistikStd;
+                    AppendFace(cm, mesh, mesh.Faces[fi]);
+                    while (cm.VertexColors.Count < cm.Vertices.Count) cm.VertexColors.Add(col);
+                }
+            }
+            cm.Normals.ComputeNormals();
+
+            Mesh shown = cm;
+            if (ThicknessState)
+            {
+                // Each element is thickened on its own, so elements of different thickness keep
+                // their own, centred on the mid-surface.
+                shown = new Mesh();
+                for (int fi = 0; fi < cm.Faces.Count; fi++)
+                {
+                    var f = cm.Faces[fi];
+                    var one = new Mesh();
+                    AppendFace(one, cm, f);
+                    foreach (int vi in f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C })
+                        one.VertexColors.Add(cm.VertexColors[vi]);
+                    var q = quads[fi];
+                    double t = q.Thick[0];
+                    shown.Append(MeshUtil.Thicken(one, t / 2, -t / 2));
+                }
+                shown.Normals.ComputeNormals();
+            }
+
+            if (mode == 0)
+            {
+                // Mesh mode is drawn shaded, one mesh per colour, so each material carries the
+                // opacity. Transparency is the inverse of opacity.
+                var byColor = new Dictionary<Color, Mesh>();
+                foreach (var f in shown.Faces)
+                {
+                    Color col = shown.VertexColors[f.A];
+                    if (!byColor.TryGetValue(col, out var part)) byColor[col] = part = new Mesh();
+                    AppendFace(part, shown, f);
+                }
+                foreach (var kv in byColor)
+                {
+                    kv.Value.Normals.ComputeNormals();
+                    AddDisplayMesh(kv.Value, new DisplayMaterial(kv.Key) { Transparency = 1.0 - OpacityState });
+                }
+            }
+            else AddDisplayMesh(shown, null);   // result modes: vertex colours
+            _bbox.Union(shown.GetBoundingBox(false));
+            if (EdgesState == 1) _featureEdges.AddRange(MeshUtil.FeatureEdges(_meshes));
+
+            // Isolines: straight segments across each face where the vertex values cross a level,
+            // at LevelCount() levels evenly spaced between the extremes.
+            if (IsoState > 0 && mode >= 1)
+            {
+                for (int k = 1; k <= levels; k++)
+                {
+                    double lv = vmin + (vmax - vmin) * k / (levels + 1);
+                    int first = _isoLines.Count;
+                    foreach (var f in mesh.Faces)
+                    {
+                        int[] c = f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C };
+                        var cut = new List<Point3d>();
+                        for (int e = 0; e < c.Length; e++)
+                        {
+                            int a = c[e], b = c[(e + 1) % c.Length];
+                            // An edge is cut where one end lies below the level and the other not.
+                            if ((vval[a] < lv) == (vval[b] < lv)) continue;
+                            Point3d pa = mesh.Vertices[a], pb = mesh.Vertices[b];
+                            cut.Add(pa + (pb - pa) * ((lv - vval[a]) / (vval[b] - vval[a])));
+                        }
+                        // The cuts pair up in edge order; a saddle quad gives two segments.
+                        for (int p = 0; p + 1 < cut.Count; p += 2) _isoLines.Add(new Line(cut[p], cut[p + 1]));
+                    }
+                    // One label per level, at the middle of the level's middle segment.
+                    if (IsoState == 2 && _isoLines.Count > first)
+                    {
+                        var mid = _isoLines[(first + _isoLines.Count) / 2];
+                        _isoLabels.Add(((mid.From + mid.To) / 2, $"{lv:0.###}"));
+                    }
+                }
+            }
+
+            // The Brep is costly, so it is built only when output 2 has a recipient. Quads are
+            // lofted between two opposite edges, so a warped (deformed) quad still gives a face.
+            Brep shell = null;
+            if (Params.Output.Count > 2 && Params.Output[2].Recipients.Count > 0)
+            {
+                double tol = Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
+                var faces = new List<Brep>();
+                foreach (var f in mesh.Faces)
+                {
+                    Point3d a = mesh.Vertices[f.A], b = mesh.Vertices[f.B], c = mesh.Vertices[f.C], d = mesh.Vertices[f.D];
+                    Brep[] fb = f.IsQuad
+                        ? Brep.CreateFromLoft(new Curve[] { new LineCurve(a, b), new LineCurve(d, c) },
+                            Point3d.Unset, Point3d.Unset, LoftType.Straight, false)
+                        : Brep.CreatePlanarBreps(new Curve[] { new Polyline { a, b, c, a }.ToPolylineCurve() }, tol);
+                    if (fb != null) faces.AddRange(fb);
+                }
+                Brep[] joined = Brep.JoinBreps(faces, tol);
+                if (joined != null && joined.Length > 0) shell = joined[0];
+            }
+
+            HasLegend = mode >= 1;
+            LegendMin = vmin; LegendMax = vmax;
+            LegendLabel = ModeName(mode);
+
+            DA.SetData(0, shown);
+            DA.SetDataList(1, HasLegend ? BuildLegend(vmin, vmax) : new List<string>());
+            DA.SetData(2, shell);
+            BuildTagOutputs(DA, cm, faceVal, vval, mode);
+
+            // The component labels follow the readers' fallback: an unknown index reads the first.
+            string what = mode == 2 ? " " + ForceLabels[comp >= 0 && comp < ForceLabels.Length ? comp : 0]
+                        : mode == 3 ? " " + StressLabels[comp >= 0 && comp < StressLabels.Length ? comp : 0] + " " + FibreNames[fs]
+                        : "";
+            Message = $"{quads.Count} quads · {ModeName(mode)}{what}";
         }
 
         // ── build ──
