@@ -41,6 +41,7 @@ namespace ALNOVIO.GH.Tests
         [InlineData(typeof(AnimatedModes))]
         [InlineData(typeof(ModelView))]
         [InlineData(typeof(DslnView))]
+        [InlineData(typeof(QuadView))]
         public void WriteThenReadKeepsEverySavedField(Type type)
         {
             var saved = (GH_Component)Activator.CreateInstance(type);
