@@ -31,21 +31,6 @@ namespace ALNOVIO.GH.Core
         static int I(byte[] b, int o) => BitConverter.ToInt32(b, o);
         static float F(byte[] b, int o) => BitConverter.ToSingle(b, o);
 
-        static string Txt(byte[] b, int o, int words)
-        {
-            var sb = new System.Text.StringBuilder();
-            for (int k = 0; k < words && o + k * 4 + 4 <= b.Length; k++)
-            {
-                int v = I(b, o + k * 4);
-                for (int c = 0; c < 4; c++)
-                {
-                    char ch = (char)((v >> (c * 8)) & 0xFF);
-                    if (ch >= 32 && ch < 127) sb.Append(ch);
-                }
-            }
-            return sb.ToString().Trim();
-        }
-
         public static List<Rule> Read(CdbWrapper cdb)
         {
             var keys = cdb.EnumerateKeys().Where(k => k.kwh == 14 && k.no > 0).Select(k => k.no)
@@ -61,14 +46,14 @@ namespace ALNOVIO.GH.Core
                     switch (I(buf, 0))
                     {
                         case 0:
-                            r.Name = Txt(buf, 4, Math.Min(17, (len - 4) / 4));
+                            r.Name = StructuralReader.Txt(buf, 4, Math.Min(17, (len - 4) / 4));
                             break;
                         case 1:
                             if (len >= 16)
                                 r.Members.Add(new Member
                                 {
                                     GamU = F(buf, 4), GamF = F(buf, 8), Psi0 = F(buf, 12),
-                                    Name = Txt(buf, 16, Math.Min(4, (len - 16) / 4))
+                                    Name = StructuralReader.Txt(buf, 16, Math.Min(4, (len - 16) / 4))
                                 });
                             break;
                         case 2:

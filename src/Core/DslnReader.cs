@@ -45,21 +45,6 @@ namespace ALNOVIO.GH.Core
         static int I(byte[] b, int o) => BitConverter.ToInt32(b, o);
         static float F(byte[] b, int o) => BitConverter.ToSingle(b, o);
 
-        static string Txt(byte[] b, int o, int words)
-        {
-            var sb = new System.Text.StringBuilder();
-            for (int k = 0; k < words && o + k * 4 + 4 <= b.Length; k++)
-            {
-                int v = I(b, o + k * 4);
-                for (int c = 0; c < 4; c++)
-                {
-                    char ch = (char)((v >> (c * 8)) & 0xFF);
-                    if (ch >= 32 && ch < 127) sb.Append(ch);
-                }
-            }
-            return sb.ToString().Trim();
-        }
-
         /// <summary>Every design element with its curve and section stations, by number.</summary>
         public static List<Dsln> ReadDefs(CdbWrapper cdb)
         {
@@ -73,7 +58,7 @@ namespace ALNOVIO.GH.Core
                 int nr = I(buf, 4);
                 if (I(buf, 0) == 0 && len >= 20 && nr > 0)
                 {
-                    var d = new Dsln { Nr = nr, Type = I(buf, 8), Ncs = I(buf, 12), Name = Txt(buf, 20, Math.Min(17, (len - 20) / 4)) };
+                    var d = new Dsln { Nr = nr, Type = I(buf, 8), Ncs = I(buf, 12), Name = StructuralReader.Txt(buf, 20, Math.Min(17, (len - 20) / 4)) };
                     geo[d] = I(buf, 16);
                     defs.Add(d);
                     byNr[nr] = d;

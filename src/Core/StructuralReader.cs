@@ -42,7 +42,7 @@ namespace ALNOVIO.GH.Core
         /// Unpacks characters stored four per 32-bit word, lowest byte first, and keeps only
         /// printable ASCII (32 to 126), so padding and NULs vanish.
         /// </summary>
-        private static string Txt(byte[] b, int o, int words)
+        internal static string Txt(byte[] b, int o, int words)
         {
             var sb = new System.Text.StringBuilder();
             // Stops at the buffer end instead of throwing, so a short record yields a truncated
