@@ -400,8 +400,7 @@ namespace ALNOVIO.GH.Components
             {
                 if (q.Nr <= 0) continue;
                 if (grp >= 0 && GroupHelper.GetGroup(q.Nr, divisor) != grp) continue;
-                // A fourth node of 0, or one repeating the third, makes the element a triangle.
-                if (q.Node[3] == 0 || q.Node[3] == q.Node[2])
+                if (q.IsTriangle)
                     mesh.Faces.AddFace(Vertex(q.Node[0]), Vertex(q.Node[1]), Vertex(q.Node[2]));
                 else
                     mesh.Faces.AddFace(Vertex(q.Node[0]), Vertex(q.Node[1]), Vertex(q.Node[2]), Vertex(q.Node[3]));

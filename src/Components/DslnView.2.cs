@@ -538,8 +538,7 @@ namespace ALNOVIO.GH.Components
                     var key = (ColourByState == 1 ? q.Mat : 0, QuadThickness ? q.Thick[0] : 0f);
                     if (!scopes.TryGetValue(key, out QuadMeshScope b))
                         scopes[key] = b = new QuadMeshScope { vmap = new Dictionary<int, int>(), qm = new Mesh() };
-                    // A fourth node of 0, or one repeating the third, makes the element a triangle.
-                    if (q.Node[3] == 0 || q.Node[3] == q.Node[2])
+                    if (q.IsTriangle)
                         b.qm.Faces.AddFace(VertexIndex(q.Node[0], ref a, ref b), VertexIndex(q.Node[1], ref a, ref b),
                                            VertexIndex(q.Node[2], ref a, ref b));
                     else

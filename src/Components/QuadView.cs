@@ -205,8 +205,7 @@ namespace ALNOVIO.GH.Components
             {
                 if (q.Nr <= 0) continue;
                 if (grp >= 0 && GroupHelper.GetGroup(q.Nr, divisor) != grp) continue;
-                // A fourth node of 0, or one repeating the third, makes the element a triangle.
-                bool tri = q.Node[3] == 0 || q.Node[3] == q.Node[2];
+                bool tri = q.IsTriangle;
                 int a = VertexFor(q.Node[0], ref st), b = VertexFor(q.Node[1], ref st), c = VertexFor(q.Node[2], ref st);
                 if (tri) st.mesh.Faces.AddFace(a, b, c);
                 else st.mesh.Faces.AddFace(a, b, c, VertexFor(q.Node[3], ref st));

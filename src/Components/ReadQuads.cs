@@ -54,8 +54,7 @@ namespace ALNOVIO.GH.Components
                 if (q.Nr <= 0) continue;
                 int grp = GroupHelper.GetGroup(q.Nr, divisor);
                 if (g >= 0 && grp != g) continue;
-                // A fourth node of 0, or one repeating the third, makes the element a triangle.
-                bool tri = q.Node[3] == 0 || q.Node[3] == q.Node[2];
+                bool tri = q.IsTriangle;
                 numbers.Add(q.Nr); groups.Add(grp);
                 n1.Add(q.Node[0]); n2.Add(q.Node[1]); n3.Add(q.Node[2]); n4.Add(tri ? 0 : q.Node[3]);
                 thick.Add(q.Thick[0]);

@@ -167,6 +167,9 @@ namespace ALNOVIO.GH.Core
             public fixed float Dfc1[4];
             public int Ifc2;
             public fixed float Dfc2[4];
+
+            /// <summary>A fourth node of 0, or one repeating the third, makes the element a triangle.</summary>
+            public bool IsTriangle => Node[3] == 0 || Node[3] == Node[2];
         }
 
         // ============================================================
