@@ -45,10 +45,9 @@ namespace ALNOVIO.GH.Tests
             Assert.Equal(2.5, Out<double>(c, "f")[0], 4);
             Assert.Equal("LC7 2.50Hz  φ0.25", c.Message);
 
-            var a = new GH_PreviewArgs();
-            c.DrawViewportMeshes(a); c.DrawViewportWires(a);
-            Assert.Equal(new[] { "DrawMeshFalseColors", "DrawLine" }, a.Display.Calls.Select(x => x.Kind));
-            Assert.Same(mesh, a.Display.Calls[0].Mesh);
+            var calls = Draw(c);
+            Assert.Equal(new[] { "DrawMeshFalseColors", "DrawLine" }, calls.Select(x => x.Kind));
+            Assert.Same(mesh, calls[0].Mesh);
         }
 
         [Fact]
@@ -88,9 +87,7 @@ namespace ALNOVIO.GH.Tests
             Assert.Equal(2.2, bb.Max.Z, 4); Assert.Equal(-0.2, bb.Min.Z, 4); Assert.Equal(4.6, bb.Max.X, 4);
 
             // Two bodies, caps at the free ends 1 and 3, and the shell, all in vertex colours.
-            var a = new GH_PreviewArgs();
-            c.DrawViewportMeshes(a);
-            Assert.Equal(Enumerable.Repeat("DrawMeshFalseColors", 5), a.Display.Calls.Select(x => x.Kind));
+            Assert.Equal(Enumerable.Repeat("DrawMeshFalseColors", 5), Draw(c).Select(x => x.Kind));
         }
     }
 }

@@ -96,12 +96,11 @@ namespace ALNOVIO.GH.Tests
             Assert.Equal(new[] { new Point3d(3, 0, 1.25), new Point3d(6, 4, -0.625) }, Out<Point3d>(c, "Pt"));
             Assert.Equal("2 cable elements, 2 with NX | NX -20..40", Out<string>(c, "S")[0]);
             Assert.Equal("2 Cable · LC 1", c.Message);
-            var a = new Grasshopper.Kernel.GH_PreviewArgs();
-            c.DrawViewportMeshes(a); c.DrawViewportWires(a);
-            var meshes = a.Display.Calls.Where(k => k.Kind == "DrawMeshFalseColors").Select(k => k.Mesh).ToList();
+            var calls = Draw(c);
+            var meshes = calls.Where(k => k.Kind == "DrawMeshFalseColors").Select(k => k.Mesh).ToList();
             Assert.Equal(new[] { Color.FromArgb(255, 0, 0), Color.FromArgb(0, 0, 255) }, meshes.Select(m => m.VertexColors[0]));
-            Assert.Equal(2, a.Display.Calls.Count(k => k.Kind == "DrawLine"));
-            Assert.DoesNotContain(a.Display.Calls, k => k.Kind == "Draw3dText");
+            Assert.Equal(2, calls.Count(k => k.Kind == "DrawLine"));
+            Assert.DoesNotContain(calls, k => k.Kind == "Draw3dText");
         }
 
         [Fact]
@@ -113,9 +112,7 @@ namespace ALNOVIO.GH.Tests
             // Truss 10001 runs (0,0,0) → (6,8,0); +Y is Z × axis, (-0.8, 0.6, 0), 1.25 off.
             var p = Out<Point3d>(c, "Pt")[0];
             Assert.Equal(new Point3d(2, 4.75, 0), new Point3d(System.Math.Round(p.X, 6), System.Math.Round(p.Y, 6), p.Z));
-            var a = new Grasshopper.Kernel.GH_PreviewArgs();
-            c.DrawViewportMeshes(a); c.DrawViewportWires(a);
-            Assert.Equal(new[] { "DrawLine", "DrawPolyline", "Draw3dText" }, a.Display.Calls.Select(k => k.Kind));
+            Assert.Equal(new[] { "DrawLine", "DrawPolyline", "Draw3dText" }, Draw(c).Select(k => k.Kind));
         }
 
         [Fact]

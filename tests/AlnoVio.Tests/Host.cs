@@ -45,6 +45,15 @@ namespace ALNOVIO.GH.Tests
 
         public static string[] Messages(GH_Component c, GH_RuntimeMessageLevel level) => c.RuntimeMessagesOf(level).ToArray();
 
+        /// <summary>The calls the component's viewport preview makes, meshes first, then wires.</summary>
+        public static List<Rhino.Display.DrawCall> Draw(GH_Component c)
+        {
+            var a = new GH_PreviewArgs();
+            c.DrawViewportMeshes(a);
+            c.DrawViewportWires(a);
+            return a.Display.Calls;
+        }
+
         /// <summary>Lays out the component's attributes at the origin, as the host example does.</summary>
         public static GH_Attributes<GH_Component> Layout(GH_Component c)
         {

@@ -40,13 +40,6 @@ namespace ALNOVIO.GH.Tests
         static object Get(object o, string name)
             => o.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
-        static List<DrawCall> Draw(GH_Component c)
-        {
-            var a = new GH_PreviewArgs();
-            c.DrawViewportMeshes(a); c.DrawViewportWires(a);
-            return a.Display.Calls;
-        }
-
         [Fact]
         public void ModelViewBuildsSectionBodiesThickQuadsAndLines()
         {

@@ -39,13 +39,12 @@ namespace ALNOVIO.GH.Tests
             Assert.Equal("2 quads · Forces mxx", c.Message);
             Assert.Equal(0.1, Out<Brep>(c, "B").Single().GetBoundingBox(false).Max.Z, 5);
 
-            var a = new GH_PreviewArgs();
-            c.DrawViewportMeshes(a); c.DrawViewportWires(a);
+            var calls = Draw(c);
             // Rainbow: the largest value red, the smallest blue; face 2's corners start at vertex 4.
-            var m = a.Display.Calls.Single(k => k.Kind == "DrawMeshFalseColors").Mesh;
+            var m = calls.Single(k => k.Kind == "DrawMeshFalseColors").Mesh;
             Assert.Equal(Color.FromArgb(255, 0, 0), m.VertexColors[0]);
             Assert.Equal(Color.FromArgb(0, 0, 255), m.VertexColors[4]);
-            Assert.Equal(6, a.Display.Calls.Count(k => k.Kind == "DrawLine"));   // boundary edges
+            Assert.Equal(6, calls.Count(k => k.Kind == "DrawLine"));   // boundary edges
         }
 
         [Fact]

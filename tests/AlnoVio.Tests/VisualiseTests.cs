@@ -23,13 +23,7 @@ namespace ALNOVIO.GH.Tests
             return f.Save();
         }
 
-        internal static DrawCallCount Preview(GH_Component c)
-        {
-            var a = new GH_PreviewArgs();
-            c.DrawViewportMeshes(a);
-            c.DrawViewportWires(a);
-            return new DrawCallCount(a.Display.Calls);
-        }
+        internal static DrawCallCount Preview(GH_Component c) => new DrawCallCount(Draw(c));
 
         internal sealed class DrawCallCount
         {
