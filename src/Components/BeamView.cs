@@ -438,10 +438,10 @@ namespace ALNOVIO.GH.Components
             switch (mode)
             {
                 case 1: return "Displacement";
-                // The component index is clamped into the force names (0..5) and the stress names
-                // (6..13), matching the fallback used when the results were read.
-                case 2: return "Force[" + ForceNames[Math.Max(0, Math.Min(comp, 5))] + "]";
-                case 3: return "Stress[" + ForceNames[Math.Max(6, Math.Min(comp, 13))] + "]";
+                // An index from the other family takes the same fallback as the read: forces to 4
+                // (My), stress to 9 (SigV).
+                case 2: return "Force[" + ForceNames[comp > 5 ? 4 : comp] + "]";
+                case 3: return "Stress[" + ForceNames[comp < 6 ? 9 : comp] + "]";
                 default: return "CrossSection";
             }
         }

@@ -6,6 +6,7 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using ALNOVIO.GH.Base;
+using ALNOVIO.GH.Core;
 using static ALNOVIO.GH.Core.CdbRecords;
 
 namespace ALNOVIO.GH.Components
@@ -46,18 +47,20 @@ namespace ALNOVIO.GH.Components
             DA.GetData(1, ref g);
             // The default of -1, or any negative group, turns the filter off.
             bool filter = g >= 0;
+            int divisor = GroupHelper.GetDivisor(cdb);
 
             foreach (var b in cdb.ReadAll<CBeam>(CBeam.TypeKey))
             {
                 // Records numbered zero or below are skipped.
                 if (b.Nr <= 0) continue;
-                if (filter && b.GroupNumber != g) continue;
+                int grp = GroupHelper.GetGroup(b.Nr, divisor);
+                if (filter && grp != g) continue;
                 var geo = GeometryConverter.BeamLine(cdb, b);
                 // Beams whose line cannot be built are skipped entirely. Every output list
                 // therefore stays index-aligned with Lines.
                 if (!geo.HasValue) continue;
                 numbers.Add(new GH_Integer(b.Nr));
-                groups.Add(new GH_Integer(b.GroupNumber));
+                groups.Add(new GH_Integer(grp));
                 n1.Add(new GH_Integer(b.N1));
                 n2.Add(new GH_Integer(b.N2));
                 secs.Add(new GH_Integer(b.SectionNumber));

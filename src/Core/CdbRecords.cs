@@ -200,11 +200,6 @@ namespace ALNOVIO.GH.Core
 
             /// <summary>Beam data records live under KWH 100, KWL 0.</summary>
             public const int TypeKey = KwhBeams;
-            /// <summary>
-            /// Group by the default divisor; a record cannot see the file's own divisor, which
-            /// GroupHelper.GetDivisor reads.
-            /// </summary>
-            public int GroupNumber => GroupHelper.GetGroup(Nr, GroupHelper.DefaultDivisor);
             public int N1 => Node[0];
             public int N2 => Node[1];
             public int SectionNumber => Np;

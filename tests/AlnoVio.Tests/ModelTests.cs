@@ -97,12 +97,12 @@ namespace ALNOVIO.GH.Tests
             var f = new CdbFile();
             Node(f, 1, 0, 0, 0); Node(f, 2, 5, 0, 0); Node(f, 3, 10, 0, 0);
             Beam(f, 10001, 1, 2, 1); Beam(f, 10002, 2, 3, 1); Beam(f, 20001, 1, 3, 2); Beam(f, 10003, 3, 99, 1);
-            f.Add(100, 0, 0, 1, 0, 0, 0f);
+            f.Add(100, 0, 0, 1, 0, 0, 0f).Add(10, 0, 0, 1000);
             string path = f.Save();
             var all = Run(new ReadBeams(), ("CDB", path));
             Assert.Equal(new[] { 10001, 10002, 20001 }, Out<int>(all, "Nr"));
-            Assert.Equal(new[] { 1, 1, 2 }, Out<int>(all, "Grp"));
-            var g2 = Run(new ReadBeams(), ("CDB", path), ("Grp", 2));
+            Assert.Equal(new[] { 10, 10, 20 }, Out<int>(all, "Grp"));
+            var g2 = Run(new ReadBeams(), ("CDB", path), ("Grp", 20));
             Assert.Equal(new[] { 20001 }, Out<int>(g2, "Nr"));
             Assert.Equal(new[] { 2 }, Out<int>(g2, "Sec"));
             Assert.Equal(new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), Out<Line>(g2, "Ln")[0]);

@@ -51,6 +51,8 @@ namespace ALNOVIO.GH.Tests
             Assert.True(c.HasLegend);
             Assert.Equal(0.1, c.LegendMax, 6);
             Assert.All(Preview(c).Meshes("DrawMeshFalseColors"), m => Assert.True(m.VertexColors.Count == m.Vertices.Count));
+            Click(c, Field<RectangleF[]>(c.Attributes, "_modeRects")[3]);
+            Assert.Equal("Stress[SigV]: 2 beams", c.Message);
         }
 
         [Fact]
