@@ -301,22 +301,8 @@ namespace ALNOVIO.GH.Components
         {
             List<BeamSectionReader.BeamRec> beams = BeamSectionReader.Read(cdb);
 
-            // node degree: 1 → an open cross-section end to cap
-            var degree = new Dictionary<int, int>();
-            foreach (BeamSectionReader.BeamRec b in beams)
-            {
-                degree.TryGetValue(b.Node0, out int d0); degree[b.Node0] = d0 + 1;
-                degree.TryGetValue(b.Node1, out int d1); degree[b.Node1] = d1 + 1;
-            }
-
-            // only read the section geometry for the sections actually used
-            var usedSections = new HashSet<int>();
-            foreach (BeamSectionReader.BeamRec rec in beams)
-            {
-                if (rec.StartSection > 0) usedSections.Add(rec.StartSection);
-                if (rec.EndSection   > 0) usedSections.Add(rec.EndSection);
-            }
-            Dictionary<int, SectionProfile> profileLookup = SectionGeometryReader.ReadAllProfiles(cdb, usedSections);
+            Dictionary<int, int> degree = BeamSectionReader.NodeDegrees(beams);
+            Dictionary<int, SectionProfile> profileLookup = BeamSectionReader.UsedProfiles(cdb, beams);
 
             foreach (BeamSectionReader.BeamRec rec in beams)
             {

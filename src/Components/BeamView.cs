@@ -158,26 +158,8 @@ namespace ALNOVIO.GH.Components
             int divisor = GroupHelper.GetDivisor(cdb);
             List<BeamSectionReader.BeamRec> beams = BeamSectionReader.Read(cdb);
 
-            // node degree: 1 → an open cross-section end to cap
-            var degree = new Dictionary<int, int>();
-            foreach (BeamSectionReader.BeamRec b in beams)
-            {
-                // Degree counts how many beams meet at a node, so a node used by exactly one beam
-                // is a free end that gets a cap.
-                degree.TryGetValue(b.Node0, out int d0); degree[b.Node0] = d0 + 1;
-                degree.TryGetValue(b.Node1, out int d1); degree[b.Node1] = d1 + 1;
-            }
-
-            // only read the (expensive) section geometry for the sections actually used
-            var usedSections = new HashSet<int>();
-            foreach (BeamSectionReader.BeamRec rec in beams)
-            {
-                // Section numbers of 0 or less are left out, so they never reach the profile
-                // lookup and such beams are skipped as "no-geom".
-                if (rec.StartSection > 0) usedSections.Add(rec.StartSection);
-                if (rec.EndSection   > 0) usedSections.Add(rec.EndSection);
-            }
-            Dictionary<int, SectionProfile> profileLookup = SectionGeometryReader.ReadAllProfiles(cdb, usedSections);
+            Dictionary<int, int> degree = BeamSectionReader.NodeDegrees(beams);
+            Dictionary<int, SectionProfile> profileLookup = BeamSectionReader.UsedProfiles(cdb, beams);
 
             Dictionary<int, SectionResultReader.NodeDisp> disp = null;
             if (mode == 1 || deform) disp = SectionResultReader.ReadDisplacements(cdb, loadCase);

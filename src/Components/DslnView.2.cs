@@ -491,18 +491,10 @@ namespace ALNOVIO.GH.Components
             if (ShowBeams)
             {
                 List<BeamSectionReader.BeamRec> beams = BeamSectionReader.Read(cdb);
-                // node degree: 1 → an open section end that gets a cap, as in Beam View
-                var degree = new Dictionary<int, int>();
-                var usedSections = new HashSet<int>();
-                foreach (BeamSectionReader.BeamRec b in beams)
-                {
-                    degree.TryGetValue(b.Node0, out int d0); degree[b.Node0] = d0 + 1;
-                    degree.TryGetValue(b.Node1, out int d1); degree[b.Node1] = d1 + 1;
-                    usedSections.Add(b.StartSection); usedSections.Add(b.EndSection);
-                }
+                Dictionary<int, int> degree = BeamSectionReader.NodeDegrees(beams);
                 // The section geometry is read only when the beams are drawn as bodies.
                 Dictionary<int, SectionProfile> profiles = BeamSections
-                    ? SectionGeometryReader.ReadAllProfiles(cdb, usedSections) : new Dictionary<int, SectionProfile>();
+                    ? BeamSectionReader.UsedProfiles(cdb, beams) : new Dictionary<int, SectionProfile>();
                 foreach (BeamSectionReader.BeamRec b in beams)
                 {
                     if (!InGroup(b.Nr, ref a) || !nodes.ContainsKey(b.Node0) || !nodes.ContainsKey(b.Node1)) continue;

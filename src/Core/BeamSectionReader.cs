@@ -113,5 +113,33 @@ namespace ALNOVIO.GH.Core
             Finish();
             return beams;
         }
+
+        /// <summary>Node degree: 1 → an open cross-section end to cap.</summary>
+        public static Dictionary<int, int> NodeDegrees(List<BeamRec> beams)
+        {
+            var degree = new Dictionary<int, int>();
+            foreach (BeamRec b in beams)
+            {
+                // Degree counts how many beams meet at a node, so a node used by exactly one beam
+                // is a free end that gets a cap.
+                degree.TryGetValue(b.Node0, out int d0); degree[b.Node0] = d0 + 1;
+                degree.TryGetValue(b.Node1, out int d1); degree[b.Node1] = d1 + 1;
+            }
+            return degree;
+        }
+
+        /// <summary>Only reads the (expensive) section geometry for the sections actually used.</summary>
+        public static Dictionary<int, SectionProfile> UsedProfiles(CdbWrapper cdb, List<BeamRec> beams)
+        {
+            var usedSections = new HashSet<int>();
+            foreach (BeamRec rec in beams)
+            {
+                // Section numbers of 0 or less are left out, so they never reach the profile
+                // lookup and such beams are skipped as "no-geom".
+                if (rec.StartSection > 0) usedSections.Add(rec.StartSection);
+                if (rec.EndSection   > 0) usedSections.Add(rec.EndSection);
+            }
+            return SectionGeometryReader.ReadAllProfiles(cdb, usedSections);
+        }
     }
 }
