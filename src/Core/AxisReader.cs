@@ -130,7 +130,7 @@ namespace ALNOVIO.GH.Core
                 if (I(buf, 0) != 0 || len < 28) continue;
 
                 int sub = I(buf, 4);
-                string name = Txt(buf, 24, 17);
+                string name = Txt(buf, 24, Math.Min(17, (len - 24) / 4));
                 // Tendon axes (subtype 12) are dropped before their records are read.
                 if (!includeTendon && sub == 12) continue;
 
@@ -220,7 +220,7 @@ namespace ALNOVIO.GH.Core
                         // 18 (72), rotation 19 (76), name from byte 120
                         ax.Placements.Add(new Placement
                         {
-                            Name = Txt(buf, 120, 17),
+                            Name = Txt(buf, 120, Math.Max(0, Math.Min(17, (l2 - 120) / 4))),
                             S = F(buf, 64),
                             Point = I(buf, 12),
                             Group = I(buf, 16),
@@ -398,11 +398,13 @@ namespace ALNOVIO.GH.Core
             for (int i = 0; i < cp.Count; i++)
                 nc.Points.SetPoint(i, cp[i].X, cp[i].Y, cp[i].Z, cp[i].W);
             // Knot count for the curve is control points + degree - 1, e.g. 5 points of degree 3
-            // give 7 knots; extra stored knots are ignored.
+            // give 7 knots; a stored full vector (control points + degree + 1) has one
+            // superfluous knot at each end, which is skipped.
             int kc = cp.Count + deg - 1;
             if (knots != null && knots.Length >= kc)
             {
-                for (int i = 0; i < kc; i++) nc.Knots[i] = knots[i];
+                int off = knots.Length >= kc + 2 ? 1 : 0;
+                for (int i = 0; i < kc; i++) nc.Knots[i] = knots[i + off];
             }
             else
             {

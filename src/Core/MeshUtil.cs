@@ -56,6 +56,12 @@ namespace ALNOVIO.GH.Core
                 // whichever split copy comes first when vertices are welded differently.
                 int ta = m.TopologyVertices.MeshVertexIndices(tp.I)[0];
                 int tb = m.TopologyVertices.MeshVertexIndices(tp.J)[0];
+                // The wall runs against the edge's direction in its face, so its winding agrees
+                // with the top and bottom shells and the solid stays outward facing.
+                var fc = m.Faces[eds.GetConnectedFaces(i)[0]];
+                int[] cs = fc.IsQuad ? new[] { fc.A, fc.B, fc.C, fc.D } : new[] { fc.A, fc.B, fc.C };
+                int k = Array.IndexOf(cs, ta);
+                if (k >= 0 && cs[(k + 1) % cs.Length] == tb) { int s = ta; ta = tb; tb = s; }
                 r.Faces.AddFace(ta, tb, n + tb, n + ta);
             }
             // Colours are copied only when every vertex has one, and are repeated for the bottom
@@ -102,16 +108,20 @@ namespace ALNOVIO.GH.Core
                     if (col.HasValue) m.VertexColors.Add(col.Value);
                 }
             }
-            for (int i = 0; i < nf - 1; i++)
+            // A closed curve divides without a repeated end point, so its last ring joins back to
+            // the first.
+            int rings = crv.IsClosed ? nf : nf - 1;
+            for (int i = 0; i < rings; i++)
             {
+                int i1 = (i + 1) % nf;
                 for (int j = 0; j < nAround; j++)
                 {
                     int a = i * nAround + j;
                     // The modulo wraps the last column back to column 0, closing the tube without
                     // a seam of duplicate vertices.
                     int b = i * nAround + ((j + 1) % nAround);
-                    int c = (i + 1) * nAround + ((j + 1) % nAround);
-                    int d = (i + 1) * nAround + j;
+                    int c = i1 * nAround + ((j + 1) % nAround);
+                    int d = i1 * nAround + j;
                     m.Faces.AddFace(a, b, c, d);
                 }
             }

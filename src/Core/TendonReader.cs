@@ -151,10 +151,14 @@ namespace ALNOVIO.GH.Core
             var crv = new NurbsCurve(3, true, nc + 1, pts.Count);
             for (int k = 0; k < pts.Count; k++) crv.Points.SetPoint(k, pts[k].X, pts[k].Y, pts[k].Z, pts[k].W);
             // Rhino stores count + degree - 1 knots, without the two outer superfluous ones; e.g.
-            // 4 points at degree 3 need 6 knots.
+            // 4 points at degree 3 need 6 knots. A stored full vector (count + degree + 1, the 8
+            // knots above) starts with a superfluous knot, which is skipped.
             int nk2 = pts.Count + nc - 1;
             if (knots != null && knots.Length >= nk2)
-                for (int k = 0; k < nk2; k++) crv.Knots[k] = knots[k];
+            {
+                int off = knots.Length >= nk2 + 2 ? 1 : 0;
+                for (int k = 0; k < nk2; k++) crv.Knots[k] = knots[k + off];
+            }
             else crv.Knots.CreateUniformKnots(1.0);
             // Inconsistent knots make the curve invalid, and the caller then gets null rather than
             // a broken curve.

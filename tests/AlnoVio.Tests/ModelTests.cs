@@ -72,7 +72,9 @@ namespace ALNOVIO.GH.Tests
             Tendon(f, 1, 101, "T1", (0f, 1f), (10f, 0.9f));
             Tendon(f, 2, 102, "T2", (0f, 0.95f));
             Line3(f, 101, new Point3d(0, 0, 0), new Point3d(10, 0, 0));
-            Line3(f, 102, new Point3d(0, 1, 0), new Point3d(10, 1, 0));
+            // Tendon 2 is a cubic whose header stores the full clamped knot vector.
+            f.Add(3, 102, 190, 3, 0.0, 0.0, 0.0, 0.0, 1.0, 1.0, 1.0, 1.0);
+            foreach (double x in new[] { 0.0, 3.0, 7.0, 10.0 }) f.Add(3, 102, 191, 0, 1.0, x, 1.0, 0.0);
             var c = new ReadTendons();
             c.Params.Output[2].Recipients.Add(new Grasshopper.Kernel.Parameters.Param_Curve());
             Run(c, ("CDB", f.Save()));
@@ -82,6 +84,7 @@ namespace ALNOVIO.GH.Tests
             Assert.Equal(new[] { 1.0, 0.9, 0.95 }, Out<double>(c, "f").Select(v => System.Math.Round(v, 3)));
             var crv = Out<Curve>(c, "T");
             Assert.Equal(10.0, crv[0].PointAtEnd.X, 6);
+            Assert.Equal(10.0, crv[1].PointAtEnd.X, 6);
             Assert.All(Out(c, "D"), Assert.Null);
         }
         internal static CdbFile Beam(CdbFile f, int nr, int n1, int n2, int sec)

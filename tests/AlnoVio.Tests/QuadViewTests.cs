@@ -48,6 +48,18 @@ namespace ALNOVIO.GH.Tests
         }
 
         [Fact]
+        public void ThickenedQuadsAreSolidsWoundOneWay()
+        {
+            var c = Run(new QuadView { ModeState = 2, ThicknessState = true }, ("CDB", Slab().Save()), ("LC", 1));
+            var m = Out<Mesh>(c, "M")[0];
+            // Two closed boxes of 6 faces; each directed edge once means every face winds outward.
+            Assert.Equal(12, m.Faces.Count);
+            var edges = m.Faces.SelectMany(f => { var v = f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C };
+                return v.Select((a, i) => (a, v[(i + 1) % v.Length])); }).ToList();
+            Assert.Equal(edges.Count, edges.Distinct().Count());
+        }
+
+        [Fact]
         public void ClickingStressesModeResolves()
         {
             var c = Run(new QuadView { ModeState = 2 }, ("CDB", Slab().Save()), ("LC", 1));

@@ -74,6 +74,14 @@ namespace ALNOVIO.GH.Tests
             Assert.Equal(0, c.ResultState);
             Assert.Equal("2 tendon(s)", Out<string>(c, "S")[0]);
             Assert.Equal(2, Preview(c)["DrawMeshShaded"]);
+
+            // A closed ring tendon: its tube joins the last ring to the first, a face per vertex.
+            var ring = ModelTests.Tendon(new CdbFile(), 1, 101, "R", (0f, 1f))
+                .Add(3, 101, 190, 1, 0.0, 1.0, 2.0, 3.0, 4.0);
+            foreach (var (x, y) in new[] { (0.0, 0.0), (10.0, 0.0), (10.0, 10.0), (0.0, 10.0), (0.0, 0.0) })
+                ring.Add(3, 101, 191, 0, 1.0, x, y, 0.0);
+            var tube = Preview(Run(new TendonView(), ("CDB", ring.Save()))).Meshes("DrawMeshFalseColors").Single();
+            Assert.Equal(tube.Vertices.Count, tube.Faces.Count);
         }
 
         [Fact]
