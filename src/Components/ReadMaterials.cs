@@ -98,12 +98,12 @@ namespace ALNOVIO.GH.Components
                 {
                     int kwh = I(buf, 0);
                     // The header needs at least 12 bytes to read type and class; the title is cut
-                    // off at the end of the buffer.
+                    // off at the end of the record.
                     if (kwh == 0 && len >= 12)
                     {
                         mtyp = I(buf, 4);
                         cls  = I(buf, 8);
-                        title = Txt(buf, 12, 17);
+                        title = Txt(buf, 12, Math.Min(17, (len - 12) / 4));
                     }
                     else if (kwh == 1) // properties
                     {

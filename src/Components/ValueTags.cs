@@ -204,9 +204,12 @@ namespace ALNOVIO.GH.Components
 
         private static bool TryParseNum(string s, out double v)
         {
-            var styles = NumberStyles.Any;
-            // The current culture is tried first, then the invariant culture, so both "1,5" and
-            // "1.5" style input can parse.
+            // Thousands separators are not allowed, so the other culture's decimal separator is
+            // never read as grouping ("1.5" as 15 under a comma culture, "1,5" as 15 under a dot
+            // one).
+            var styles = NumberStyles.Any & ~NumberStyles.AllowThousands;
+            // The current culture is tried first, then the invariant culture, so under a comma
+            // culture both "1,5" and "1.5" style input can parse.
             return double.TryParse(s, styles, CultureInfo.CurrentCulture, out v)
                 || double.TryParse(s, styles, CultureInfo.InvariantCulture, out v);
         }

@@ -73,15 +73,15 @@ namespace ALNOVIO.GH.Core
                 while (cdb.GetRaw(30, nr, buf, out int len, 1) == 0)
                 {
                     // The length check covers the three floats at bytes 8 to 19; the name at byte
-                    // 76 is read even from a shorter record, and Txt then returns "" or a partial
-                    // name.
+                    // 76 is read only as far as the record goes, so a shorter record gives "" or a
+                    // partial name rather than bytes left in the buffer by an earlier record.
                     if (I(buf, 0) == 0 && len >= 20)   // type==0: point record
                     {
                         dict[nr] = new StructPoint
                         {
                             Nr = nr,
                             Pos = new Point3d(F(buf, 8), F(buf, 12), F(buf, 16)),  // X/Y/Z at words 2-4
-                            Name = Txt(buf, 76, 17),
+                            Name = Txt(buf, 76, Math.Max(0, Math.Min(17, (len - 76) / 4))),
                         };
                         // Breaking leaves any later records of this key unread; the next GetRaw
                         // call uses a different key.
@@ -112,7 +112,7 @@ namespace ALNOVIO.GH.Core
                     {
                         p0 = I(buf, 4);
                         p1 = I(buf, 8);
-                        name = Txt(buf, 88, 17);
+                        name = Txt(buf, 88, Math.Min(17, (len - 88) / 4));
                         ok = true;
                     }
                     else if (t < 0) geoRef = t;         // negative = geometry id
