@@ -243,7 +243,7 @@ namespace ALNOVIO.GH.Components
             var eg = default(CLcEige);
             // The frequency is only filled when the record read returns 0 and Kind is 4. Otherwise
             // it stays 0, and the message then leaves out the Hz part.
-            if (cdb.Get<CLcEige>(12, lcase, ref eg, 1) == 0 && eg.Kind == 4)
+            if (cdb.Get<CLcEige>(KwhLoadCaseCtrl, lcase, ref eg, 1) == 0 && eg.Kind == 4)
                 freq = eg.Omega / (2.0 * Math.PI);
 
             // The legend range is published even in uniform-colour mode, but it is only flagged

@@ -53,7 +53,7 @@ namespace ALNOVIO.GH.Components
 
             int count = 0;
             // Records are read from key 102 for the chosen load case.
-            foreach (var r in cdb.ReadAll<CBeamForce>(102, lc))
+            foreach (var r in cdb.ReadAll<CBeamForce>(KwhBeamForces, lc))
             {
                 // Records whose number is zero or negative are skipped.
                 if (r.Nr <= 0) continue;

@@ -43,7 +43,7 @@ namespace ALNOVIO.GH.Components
             for (int i = 1; i <= 9999; i++)
             {
                 var sec = new CSection();
-                if (cdb.Get(9, i, ref sec, 1) == 0)
+                if (cdb.Get(KwhSections, i, ref sec, 1) == 0)
                 {
                     numbers.Add(i);
                     props.Add(sec);

@@ -47,7 +47,7 @@ namespace ALNOVIO.GH.Components
             var rotations = new List<Vector3d>();
             var magnitudes = new List<double>();
 
-            foreach (var nd in cdb.ReadAll<CNodeDisplacement>(24, lc))
+            foreach (var nd in cdb.ReadAll<CNodeDisplacement>(KwhDisplacements, lc))
             {
                 // Records with a non-positive node number are skipped, as they do not describe
                 // real nodes.

@@ -50,7 +50,7 @@ namespace ALNOVIO.GH.Components
                 CLcEige e = default;
                 // A nonzero return means no record for this load case; load cases of other kinds
                 // share key 12 and are skipped by the Kind check.
-                if (cdb.Get(12, lc, ref e, 1) != 0 || e.Kind != 4) continue;
+                if (cdb.Get(KwhLoadCaseCtrl, lc, ref e, 1) != 0 || e.Kind != 4) continue;
 
                 lcs.Add(lc);
                 modes.Add(e.NrMode);

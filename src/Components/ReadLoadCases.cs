@@ -38,7 +38,7 @@ namespace ALNOVIO.GH.Components
                 CLoadCaseCtrl rec = default;
                 // A nonzero return means no record exists for this number, and the number is left
                 // out, so the three lists stay aligned.
-                if (cdb.Get(12, nr, ref rec, 1) != 0) continue;
+                if (cdb.Get(KwhLoadCaseCtrl, nr, ref rec, 1) != 0) continue;
                 nrList.Add(nr);
                 // The raw kind code is passed through unchanged.
                 typeList.Add(rec.Kind);

@@ -80,7 +80,7 @@ namespace ALNOVIO.GH.Components
             var fk = new List<double>();
 
             // All material numbers present (kwh=1)
-            var nums = cdb.EnumerateKeys().Where(k => k.kwh == 1 && k.no > 0).Select(k => k.no)
+            var nums = cdb.EnumerateKeys().Where(k => k.kwh == CdbRecords.KwhMaterials && k.no > 0).Select(k => k.no)
                           .OrderBy(x => x).ToList();
 
             // A single 8 KB buffer is reused for every record; len gives the valid byte count of
@@ -94,7 +94,7 @@ namespace ALNOVIO.GH.Components
                 int len;
                 // Repeated GetRaw calls walk through successive records of the same key until a
                 // nonzero return.
-                while (cdb.GetRaw(1, nr, buf, out len, 1) == 0)
+                while (cdb.GetRaw(CdbRecords.KwhMaterials, nr, buf, out len, 1) == 0)
                 {
                     int kwh = I(buf, 0);
                     // The header needs at least 12 bytes to read type and class; the title is cut

@@ -34,8 +34,7 @@ namespace ALNOVIO.GH.Components
             var pts = new List<Point3d>();
             var numbers = new List<int>();
 
-            // The second argument 0 is passed as given to ReadAll.
-            var nodes = cdb.ReadAll<CNode>(20, 0);
+            var nodes = cdb.ReadAll<CNode>(KwhNodes, KwlNodeXyz);
             foreach (var node in nodes)
             {
                 // Records with a zero or negative number are skipped so the points and numbers

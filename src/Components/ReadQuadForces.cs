@@ -61,7 +61,7 @@ namespace ALNOVIO.GH.Components
 
             int count = 0;
             // Records come from key 210 for the chosen load case; the load case is the second key.
-            foreach (var q in cdb.ReadAll<CQuadForce>(210, lc))
+            foreach (var q in cdb.ReadAll<CQuadForce>(KwhQuadForces, lc))
             {
                 // Non-positive numbers are skipped so they never become tree paths or count as
                 // elements.

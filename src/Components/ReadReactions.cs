@@ -49,7 +49,7 @@ namespace ALNOVIO.GH.Components
 
             // Reactions are read from the node records under key 24 for this load case; only nodes
             // that carry a support are kept.
-            foreach (var c in cdb.ReadAll<CNodeDisplacement>(24, lc))
+            foreach (var c in cdb.ReadAll<CNodeDisplacement>(KwhDisplacements, lc))
             {
                 // Non-positive node numbers and nodes without a support are skipped, so every list
                 // below stays the same length.

@@ -39,7 +39,7 @@ namespace ALNOVIO.GH.Components
             var dofList = new List<string>();
 
             // All records, no state filter — supports are not load-case dependent.
-            foreach (var kin in cdb.ReadAll<CNodeKin>(21, 0))
+            foreach (var kin in cdb.ReadAll<CNodeKin>(KwhKinConstraints, 0))
             {
                 // Non-positive node numbers are skipped.
                 if (kin.Nr <= 0) continue;

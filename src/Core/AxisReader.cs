@@ -114,7 +114,7 @@ namespace ALNOVIO.GH.Core
         {
             // Key number 0 is excluded, so only numbered axis groups are read.
             var groups = cdb.EnumerateKeys()
-                .Where(k => k.kwh == 3 && k.no != 0)
+                .Where(k => k.kwh == CdbRecords.KwhGeometry && k.no != 0)
                 .Select(k => k.no).ToList();
 
             var axes = new List<Axis>();
@@ -126,7 +126,7 @@ namespace ALNOVIO.GH.Core
                 int len;
                 // The first record of a group must be the header, whose type word is 0; groups
                 // that fail to read or have a short header are skipped.
-                if (cdb.GetRaw(3, no, buf, out len, 1) != 0) continue;
+                if (cdb.GetRaw(CdbRecords.KwhGeometry, no, buf, out len, 1) != 0) continue;
                 if (I(buf, 0) != 0 || len < 28) continue;
 
                 int sub = I(buf, 4);
@@ -149,7 +149,7 @@ namespace ALNOVIO.GH.Core
                 while (true)
                 {
                     int l2;
-                    if (cdb.GetRaw(3, no, buf, out l2, 1) != 0) break;
+                    if (cdb.GetRaw(CdbRecords.KwhGeometry, no, buf, out l2, 1) != 0) break;
                     int typ = I(buf, 0);
                     if (typ == 190 && l2 >= 8)
                     {
@@ -274,7 +274,7 @@ namespace ALNOVIO.GH.Core
             while (true)
             {
                 int len;
-                if (cdb.GetRaw(3, id, buf, out len, 1) != 0) break;
+                if (cdb.GetRaw(CdbRecords.KwhGeometry, id, buf, out len, 1) != 0) break;
                 int typ = I(buf, 0);
                 if (typ == 190 && len >= 8)
                 {

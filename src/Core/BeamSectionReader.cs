@@ -71,7 +71,7 @@ namespace ALNOVIO.GH.Core
                 int len;
                 // Key 100 with number 0 steps through all BEAM records in sequence until GetRaw
                 // returns non-zero.
-                if (cdb.GetRaw(100, 0, buf, out len, 1) != 0) break; // next
+                if (cdb.GetRaw(CdbRecords.KwhBeams, CdbRecords.KwlBeamData, buf, out len, 1) != 0) break; // next
                 int nr = len >= 4 ? I(buf, 0) : 0;
 
                 if (len >= BeamRecLen && nr > 0)

@@ -11,7 +11,7 @@ namespace ALNOVIO.GH.Core
             var d = new Dictionary<int, Point3d>();
             // Record 20/0 is read as CNODE entries; a repeated node number keeps the last
             // coordinates read.
-            foreach (var n in cdb.ReadAll<CdbRecords.CNode>(20, 0))
+            foreach (var n in cdb.ReadAll<CdbRecords.CNode>(CdbRecords.KwhNodes, CdbRecords.KwlNodeXyz))
                 if (n.Nr > 0) d[n.Nr] = new Point3d(n.X, n.Y, n.Z);
             return d;
         }

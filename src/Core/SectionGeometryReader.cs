@@ -65,7 +65,7 @@ namespace ALNOVIO.GH.Core
             PolyLoop cur = new PolyLoop();
             // Reads records until GetRaw returns nonzero; got is the byte length of the current
             // record.
-            while (cdb.GetRaw(9, sectionNr, buf, out int got, 1) == 0)
+            while (cdb.GetRaw(CdbRecords.KwhSections, sectionNr, buf, out int got, 1) == 0)
             {
                 // Records shorter than 24 bytes are skipped, as the polygon point needs offsets up
                 // to 20 plus four bytes.

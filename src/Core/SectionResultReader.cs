@@ -27,7 +27,7 @@ namespace ALNOVIO.GH.Core
         public static Dictionary<int, NodeDisp> ReadDisplacements(CdbWrapper cdb, int lc)
         {
             var result = new Dictionary<int, NodeDisp>();
-            foreach (var d in cdb.ReadAll<CdbRecords.CNodeDisplacement>(24, lc))
+            foreach (var d in cdb.ReadAll<CdbRecords.CNodeDisplacement>(CdbRecords.KwhDisplacements, lc))
             {
                 // Records with a non-positive number are skipped; a repeated number keeps the last
                 // record read.
@@ -47,7 +47,7 @@ namespace ALNOVIO.GH.Core
         public static Dictionary<int, double> ReadBeamForces(CdbWrapper cdb, int lc, int component)
         {
             var result = new Dictionary<int, double>();
-            foreach (var f in cdb.ReadAll<CdbRecords.CBeamForce>(102, lc))
+            foreach (var f in cdb.ReadAll<CdbRecords.CBeamForce>(CdbRecords.KwhBeamForces, lc))
             {
                 if (f.Nr <= 0) continue;
                 double v = ForceComponent(f, component);
@@ -79,7 +79,7 @@ namespace ALNOVIO.GH.Core
         public static Dictionary<int, double> ReadBeamStress(CdbWrapper cdb, int lc, int component)
         {
             var result = new Dictionary<int, double>();
-            foreach (var s in cdb.ReadAll<CdbRecords.CBeamStress>(105, lc))
+            foreach (var s in cdb.ReadAll<CdbRecords.CBeamStress>(CdbRecords.KwhBeamStress, lc))
             {
                 if (s.Nr <= 0) continue;
                 double v = StressComponent(s, component);
@@ -93,7 +93,7 @@ namespace ALNOVIO.GH.Core
         public static Dictionary<int, double> ReadQuadForces(CdbWrapper cdb, int lc, int component)
         {
             var result = new Dictionary<int, double>();
-            foreach (var f in cdb.ReadAll<CdbRecords.CQuadForce>(210, lc))
+            foreach (var f in cdb.ReadAll<CdbRecords.CQuadForce>(CdbRecords.KwhQuadForces, lc))
             {
                 if (f.Nr <= 0) continue;
                 // No max-abs rule applies here; the last record for a quad number overwrites
@@ -128,7 +128,7 @@ namespace ALNOVIO.GH.Core
             var raw = new byte[4096];
             while (true)
             {
-                if (cdb.GetRaw(220, lc, raw, out int rl, 1) != 0) break;
+                if (cdb.GetRaw(CdbRecords.KwhQuadStress, lc, raw, out int rl, 1) != 0) break;
                 // Records shorter than 20 bytes cannot hold the number and four floats, so they
                 // are skipped and the read goes on.
                 if (rl < 20) continue;
@@ -151,7 +151,7 @@ namespace ALNOVIO.GH.Core
         public static Dictionary<int, (double Mxx, double Myy, double Mxy, double Nx, double Ny, double Nxy)> ReadQuadForcesAll(CdbWrapper cdb, int lc)
         {
             var result = new Dictionary<int, (double, double, double, double, double, double)>();
-            foreach (var f in cdb.ReadAll<CdbRecords.CQuadForce>(210, lc))
+            foreach (var f in cdb.ReadAll<CdbRecords.CQuadForce>(CdbRecords.KwhQuadForces, lc))
             {
                 if (f.Nr <= 0) continue;
                 result[f.Nr] = (f.Mxx, f.Myy, f.Mxy, f.Nx, f.Ny, f.Nxy);

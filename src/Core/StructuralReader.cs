@@ -63,14 +63,14 @@ namespace ALNOVIO.GH.Core
         {
             // Only positive record numbers are points; the list keeps enumeration order, which
             // does not matter since results go into a dictionary.
-            var keys = cdb.EnumerateKeys().Where(k => k.kwh == 30 && k.no > 0).Select(k => k.no).ToList();
+            var keys = cdb.EnumerateKeys().Where(k => k.kwh == CdbRecords.KwhStructPoints && k.no > 0).Select(k => k.no).ToList();
             var dict = new Dictionary<int, StructPoint>(keys.Count);
             var buf = new byte[8192];
             foreach (int nr in keys)
             {
                 // Each call returns the next record under the key; a nonzero status ends the key,
                 // so the loop must drain or break before the next key is read.
-                while (cdb.GetRaw(30, nr, buf, out int len, 1) == 0)
+                while (cdb.GetRaw(CdbRecords.KwhStructPoints, nr, buf, out int len, 1) == 0)
                 {
                     // The length check covers the three floats at bytes 8 to 19; the name at byte
                     // 76 is read only as far as the record goes, so a shorter record gives "" or a
@@ -95,7 +95,7 @@ namespace ALNOVIO.GH.Core
         public static List<StructLine> ReadLines(CdbWrapper cdb, Dictionary<int, StructPoint> points)
         {
             // Sorted by number so the returned list has a stable order for display and matching.
-            var keys = cdb.EnumerateKeys().Where(k => k.kwh == 31 && k.no > 0).Select(k => k.no).OrderBy(x => x).ToList();
+            var keys = cdb.EnumerateKeys().Where(k => k.kwh == CdbRecords.KwhStructLines && k.no > 0).Select(k => k.no).OrderBy(x => x).ToList();
             var lines = new List<StructLine>();
             var buf = new byte[32768];
             foreach (int nr in keys)
@@ -104,7 +104,7 @@ namespace ALNOVIO.GH.Core
                 string name = ""; bool ok = false;
                 // Unlike points, all records are drained, because the geometry reference may
                 // follow the line record.
-                while (cdb.GetRaw(31, nr, buf, out int len, 1) == 0)
+                while (cdb.GetRaw(CdbRecords.KwhStructLines, nr, buf, out int len, 1) == 0)
                 {
                     int t = I(buf, 0);
                     // 92 bytes is the minimum that reaches the name at byte 88 with one full word.
