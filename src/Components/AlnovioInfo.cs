@@ -19,7 +19,7 @@ namespace ALNOVIO.GH.Components
     {
         public AlnovioInfo() : base("AlnoVio Info", "Info",
             "AlnoVio version, requirements, SOFiSTiK detection and a live component overview.",
-            "AlnoVio", "Utility") { }
+            "AlnoVio", SubCategories.Utility) { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-900000000001");
         public override GH_Exposure Exposure => GH_Exposure.primary;

@@ -26,7 +26,7 @@ namespace ALNOVIO.GH.Components
         public AnimatedModes()
             : base("Animated Modes", "Mode",
                 "Animate eigenmode shapes — Play/Speed/Amplitude, Light/Full render, Loop/Bounce mode cycling.",
-                subcategory: "Visualise")
+                subcategory: SubCategories.Visualise)
         {
         }
 

@@ -17,7 +17,7 @@ namespace ALNOVIO.GH.Components
         public AxisView()
             : base("Axis View", "Axis",
                 "Import SOFiSTiK geometric axes (kwh=3) as curves, with stations, placements and variables.",
-                "Geometry") { }
+                SubCategories.Geometry) { }
 
         public override System.Guid ComponentGuid =>
             new System.Guid("A1B2C3D4-E5F6-7890-ABCD-600000000003");

@@ -24,7 +24,7 @@ namespace ALNOVIO.GH.Components
         public BeamDiagram()
             : base("Beam Diagram", "BDiag",
                 "Beam force / stress diagrams (N, V, M, σ) as filled polygons along beams.",
-                "Visualise") { }
+                SubCategories.Visualise) { }
 
         public override System.Guid ComponentGuid =>
             new System.Guid("F1A2B3C4-D5E6-7890-ABCD-CCCCCCCCCCCC");

@@ -58,7 +58,7 @@ namespace ALNOVIO.GH.Components
 
         public BeamView() : base("Beam View", "BView",
             "Real swept cross-sections in the Rhino viewport — deformed and colour-contoured by result.",
-            "Visualise") { }
+            SubCategories.Visualise) { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-500000000002");
         protected override Color IconColor => Color.FromArgb(147, 51, 234);

@@ -37,7 +37,7 @@ namespace ALNOVIO.GH.Components
         private BoundingBox _bbox = BoundingBox.Empty;
 
         public CableForcePlot()
-          : base("Cable Force Plot", "CblNX", "Render cable/truss elements with an axial-force (NX) diagram.", "Visualise") { }
+          : base("Cable Force Plot", "CblNX", "Render cable/truss elements with an axial-force (NX) diagram.", Core.SubCategories.Visualise) { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-400000000007");
         protected override Color IconColor => Color.FromArgb(147, 51, 234);

@@ -52,7 +52,7 @@ namespace ALNOVIO.GH.Components
             new DisplayMaterial(Color.FromArgb(150, 160, 170)) { Transparency = 0.45 };
 
         public DslnView() : base("DSLN View",
-            "DView", "Design-element result viewer — internal-force diagram + section sweep along each design line.", "Visualise") { }
+            "DView", "Design-element result viewer — internal-force diagram + section sweep along each design line.", SubCategories.Visualise) { }
 
         public override Guid ComponentGuid =>
             new Guid("A1B2C3D4-E5F6-7890-ABCD-700000000002");

@@ -56,7 +56,7 @@ namespace ALNOVIO.GH.Components
 
         public ModelView()
             : base("Model View", "MView", "Render the structural model (beam sections, thick shells, springs, constraints, supports), optionally deformed.",
-                   "Visualise") { }
+                   SubCategories.Visualise) { }
 
         public override Guid ComponentGuid =>
             new Guid("A1B2C3D4-E5F6-7890-ABCD-500000000001");

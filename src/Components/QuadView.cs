@@ -73,7 +73,7 @@ namespace ALNOVIO.GH.Components
         public QuadView() : base(
             "Quad View", "QView",
             "Shell/quad result viewer — mesh, deformed, thickened, coloured by result.",
-            "Visualise")
+            SubCategories.Visualise)
         { }
 
         public override System.Guid ComponentGuid =>

@@ -11,7 +11,7 @@ namespace ALNOVIO.GH.Components
     public class ReadBeamForces : AlnovioResultsComponent
     {
         public ReadBeamForces() : base("Read Beam Forces", "BForce",
-            "Read beam internal forces for a load case from a SOFiSTiK CDB file.", "Results") { }
+            "Read beam internal forces for a load case from a SOFiSTiK CDB file.", Core.SubCategories.Results) { }
         public override Guid ComponentGuid => new Guid("F1A2B3C4-D5E6-7890-ABCD-999999999999");
 
         protected override void RegisterResultInputParams(GH_InputParamManager pManager)

@@ -14,7 +14,7 @@ namespace ALNOVIO.GH.Components
     public class ReadBeams : AlnovioCdbComponent
     {
         public ReadBeams() : base("Read Beams", "Beams",
-            "Read beam element data from a SOFiSTiK CDB file.", "Model") { }
+            "Read beam element data from a SOFiSTiK CDB file.", SubCategories.Model) { }
         public override Guid ComponentGuid => new Guid("F1A2B3C4-D5E6-7890-ABCD-222222222222");
         protected override Color IconColor => Color.FromArgb(34, 99, 235);
 

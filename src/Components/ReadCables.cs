@@ -11,7 +11,7 @@ namespace ALNOVIO.GH.Components
     public class ReadCables : AlnovioCdbComponent
     {
         public ReadCables()
-            : base("Read Cables", "Cable", "Read cable and truss elements from a SOFiSTiK CDB file.", "Model")
+            : base("Read Cables", "Cable", "Read cable and truss elements from a SOFiSTiK CDB file.", SubCategories.Model)
         {
         }
 

@@ -19,7 +19,7 @@ namespace ALNOVIO.GH.Components
         public ReadCombinations()
             : base("Read Combinations", "Comb",
                 "Read design-combination rules (action factors γsup/γinf, ψ, load cases) " +
-                "from a SOFiSTiK CDB.", "Results")
+                "from a SOFiSTiK CDB.", SubCategories.Results)
         {
         }
 

@@ -10,7 +10,7 @@ namespace ALNOVIO.GH.Components
     public class ReadConstraints : AlnovioCdbComponent
     {
         public ReadConstraints()
-            : base("Read Constraints", "Const", "Read kinematic constraints (supports, couplings) from a SOFiSTiK CDB file.", "Model") { }
+            : base("Read Constraints", "Const", "Read kinematic constraints (supports, couplings) from a SOFiSTiK CDB file.", Core.SubCategories.Model) { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-100000000005");
         protected override System.Drawing.Color IconColor => System.Drawing.Color.FromArgb(0x3B, 0x82, 0xF6);

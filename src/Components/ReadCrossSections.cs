@@ -11,7 +11,7 @@ namespace ALNOVIO.GH.Components
     public class ReadCrossSections : AlnovioCdbComponent
     {
         public ReadCrossSections()
-            : base("Read Cross Sections", "XSec", "Read cross-section properties and polygon profiles from a SOFiSTiK CDB file.", "Geometry") { }
+            : base("Read Cross Sections", "XSec", "Read cross-section properties and polygon profiles from a SOFiSTiK CDB file.", SubCategories.Geometry) { }
 
         /// <summary>
         /// The GUID identifies this component in saved definitions and must stay stable.

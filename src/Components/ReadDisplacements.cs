@@ -13,7 +13,7 @@ namespace ALNOVIO.GH.Components
     public class ReadDisplacements : AlnovioResultsComponent
     {
         public ReadDisplacements()
-            : base("Read Displacements", "Disp", "Read nodal displacements for a load case from a SOFiSTiK CDB file.", "Results") { }
+            : base("Read Displacements", "Disp", "Read nodal displacements for a load case from a SOFiSTiK CDB file.", SubCategories.Results) { }
 
         public override Guid ComponentGuid => new Guid("F1A2B3C4-D5E6-7890-ABCD-888888888888");
 

@@ -15,7 +15,7 @@ namespace ALNOVIO.GH.Components
         /// per-station forces and section sizes.
         /// </summary>
         public ReadDsln() : base("Read DSLN", "DSLN",
-            "Read design elements (kwh=35): geometry + integrated forces along each design line.", "Results") { }
+            "Read design elements (kwh=35): geometry + integrated forces along each design line.", SubCategories.Results) { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-700000000001");
         protected override Color IconColor => Color.FromArgb(245, 158, 11);

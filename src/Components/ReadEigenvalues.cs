@@ -19,7 +19,7 @@ namespace ALNOVIO.GH.Components
         /// as eigen modes.
         /// </summary>
         public ReadEigenvalues() : base("Read Eigenvalues", "Eigen",
-            "Read eigenvalue results (natural frequencies, mode shapes) from a SOFiSTiK CDB file.", "Results") { }
+            "Read eigenvalue results (natural frequencies, mode shapes) from a SOFiSTiK CDB file.", SubCategories.Results) { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-200000000002");
         protected override Color IconColor => Color.FromArgb(245, 158, 11);

@@ -15,7 +15,7 @@ namespace ALNOVIO.GH.Components
         /// Reads every existing key-12 record from 1 to 9999 as a load case, whatever its kind.
         /// </summary>
         public ReadLoadCases() : base("Read Load Cases", "LC",
-            "Read load case information from a SOFiSTiK CDB file.", "Results") { }
+            "Read load case information from a SOFiSTiK CDB file.", SubCategories.Results) { }
 
         public override Guid ComponentGuid => new Guid("F1A2B3C4-D5E6-7890-ABCD-444444444444");
         protected override Color IconColor => Color.FromArgb(245, 158, 11);

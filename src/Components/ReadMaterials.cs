@@ -18,7 +18,7 @@ namespace ALNOVIO.GH.Components
         /// </summary>
         public ReadMaterials() : base("Read Materials", "Mat",
             "Read material definitions + properties (E, ν, G, γ, α, γM, strength) from a SOFiSTiK CDB.",
-            "Model") { }
+            SubCategories.Model) { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-100000000001");
         protected override Color IconColor => Color.FromArgb(59, 130, 246);

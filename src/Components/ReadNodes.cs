@@ -18,7 +18,7 @@ namespace ALNOVIO.GH.Components
         /// Reads all key-20 node records and outputs positions and numbers in matching order.
         /// </summary>
         public ReadNodes() : base("Read Nodes", "Nodes",
-            "Read node coordinates from a SOFiSTiK CDB file.", "Model") { }
+            "Read node coordinates from a SOFiSTiK CDB file.", SubCategories.Model) { }
 
         public override Guid ComponentGuid => new Guid("F1A2B3C4-D5E6-7890-ABCD-111111111111");
         protected override Color IconColor => Color.FromArgb(34, 99, 235);

@@ -18,7 +18,7 @@ namespace ALNOVIO.GH.Components
         public ReadQuadForces()
             : base("Read Quad Forces", "QForce",
                 "Read quad/shell element forces for a load case from a SOFiSTiK CDB file.",
-                "Results")
+                SubCategories.Results)
         { }
 
         public override Guid ComponentGuid => new Guid("F1A2B3C4-D5E6-7890-ABCD-AAAAAAAAAAAA");

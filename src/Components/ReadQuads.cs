@@ -14,7 +14,7 @@ namespace ALNOVIO.GH.Components
         public ReadQuads()
             : base("Read Quads", "Quads",
                 "Read quad/shell element data from a SOFiSTiK CDB file.",
-                "Model")
+                SubCategories.Model)
         { }
 
         public override Guid ComponentGuid => new Guid("F1A2B3C4-D5E6-7890-ABCD-333333333333");

@@ -16,7 +16,7 @@ namespace ALNOVIO.GH.Components
         public ReadReactions()
             : base("Read Reactions", "React",
                 "Read support reaction forces from a SOFiSTiK CDB file.",
-                "Results")
+                SubCategories.Results)
         { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-200000000001");

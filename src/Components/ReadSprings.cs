@@ -14,7 +14,7 @@ namespace ALNOVIO.GH.Components
         public ReadSprings()
             : base("Read Springs", "Spring",
                 "Read spring elements from a SOFiSTiK CDB file.",
-                "Model")
+                SubCategories.Model)
         { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-100000000004");

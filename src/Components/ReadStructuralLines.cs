@@ -15,7 +15,7 @@ namespace ALNOVIO.GH.Components
         public ReadStructuralLines()
             : base("Read Structural Lines", "SLines",
                    "Read the design structural lines (kwh=31) as curves from a SOFiSTiK CDB.",
-                   "Geometry")
+                   SubCategories.Geometry)
         { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-600000000002");

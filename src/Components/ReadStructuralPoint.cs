@@ -15,7 +15,7 @@ namespace ALNOVIO.GH.Components
         public ReadStructuralPoint()
             : base("Read Structural Points", "SPts",
                    "Read the design structural points (kwh=30) from a SOFiSTiK CDB.",
-                   "Geometry")
+                   SubCategories.Geometry)
         { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-600000000001");

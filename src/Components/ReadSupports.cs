@@ -19,7 +19,7 @@ namespace ALNOVIO.GH.Components
         public ReadSupports()
             : base("Read Supports", "Supp",
                 "Read boundary conditions (kinematic constraints) from a SOFiSTiK CDB file.",
-                "Model")
+                SubCategories.Model)
         { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-100000000002");

@@ -24,7 +24,7 @@ namespace ALNOVIO.GH.Components
         public ReadTendons()
             : base("Read Tendons", "Tend",
                    "Read prestressing tendons (geometry, scheme, jacking factor, per-stage stress) " +
-                   "from a SOFiSTiK CDB.", "Model") { }
+                   "from a SOFiSTiK CDB.", SubCategories.Model) { }
 
         public override Guid ComponentGuid => new Guid("A1B2C3D4-E5F6-7890-ABCD-100000000003");
         protected override Color IconColor => Color.FromArgb(59, 130, 246);

@@ -42,7 +42,7 @@ namespace ALNOVIO.GH.Components
         public TendonView()
             : base("Tendon View", "TView",
                    "Render prestressing tendons (and ducts) as pipes coloured by tendon results.",
-                   "Visualise")
+                   SubCategories.Visualise)
         {
         }
 

@@ -50,7 +50,7 @@ namespace ALNOVIO.GH.Components
         /// </summary>
         private const int OverlapCellPx = 38;   // grid cell ≈ footprint @100% zoom
 
-        public ValueTags() : base("Value Tags", "VTag", "Display labels as 3D text tags at points (numerical diagrams).", "AlnoVio", "Visualise") { }
+        public ValueTags() : base("Value Tags", "VTag", "Display labels as 3D text tags at points (numerical diagrams).", "AlnoVio", SubCategories.Visualise) { }
 
         /// <summary>Highlight the graph's minimum and maximum tags in a
         /// contrasting colour and at 1.5 times the text height (like the
