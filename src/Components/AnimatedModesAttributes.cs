@@ -132,28 +132,28 @@ namespace ALNOVIO.GH.Components
             if (Owner == null) return;
 
             float x = Bounds.X + Pad;
-            _Header(graphics, "Animate", x, Bounds.Bottom - _panelH + 1);
+            Header(graphics, "Animate", x, Bounds.Bottom - _panelH + 1);
 
-            _Button(graphics, _playRect, Owner.PlayState ? "⏸  Pause" : "▶  Play", Owner.PlayState);
+            Button(graphics, _playRect, Owner.PlayState ? "⏸  Pause" : "▶  Play", Owner.PlayState);
             // Speed / amplitude sliders.
-            _Header(graphics, string.Format("Speed  {0:0.0}/s", Owner.SpeedState), x, _speedRect.Y - HeaderH);
-            // The fraction is not clamped here. _Slider clamps it, so a state above the max pins
+            Header(graphics, string.Format("Speed  {0:0.0}/s", Owner.SpeedState), x, _speedRect.Y - HeaderH);
+            // The fraction is not clamped here. Slider clamps it, so a state above the max pins
             // the knob at the right end.
-            _Slider(graphics, _speedRect, Owner.SpeedState / MaxSpeed);
-            _Header(graphics, string.Format("Amplitude  {0:0}", Owner.AmplitudeState), x, _ampRect.Y - HeaderH);
-            _Slider(graphics, _ampRect, Owner.AmplitudeState / MaxAmp);
+            Slider(graphics, _speedRect, Owner.SpeedState / MaxSpeed);
+            Header(graphics, string.Format("Amplitude  {0:0}", Owner.AmplitudeState), x, _ampRect.Y - HeaderH);
+            Slider(graphics, _ampRect, Owner.AmplitudeState / MaxAmp);
             // Render mode / motion / colour toggles.
-            _Header(graphics, "Render", x, _renderA.Y - HeaderH);
-            _Chip(graphics, _renderA, RenderNames[0], Owner.RenderState == 0);
-            _Chip(graphics, _renderB, RenderNames[1], Owner.RenderState == 1);
-            _Header(graphics, "Motion", x, _motBounce.Y - HeaderH);
-            _Chip(graphics, _motBounce, MotionNames[0], !Owner.LoopState);
-            _Chip(graphics, _motLoop, MotionNames[1], Owner.LoopState);
-            _Header(graphics, "Colour", x, _colUni.Y - HeaderH);
-            _Chip(graphics, _colUni, ColourNames[0], Owner.ColorState == 0);
-            _Chip(graphics, _colMag, ColourNames[1], Owner.ColorState == 1);
+            Header(graphics, "Render", x, _renderA.Y - HeaderH);
+            Chip(graphics, _renderA, RenderNames[0], Owner.RenderState == 0);
+            Chip(graphics, _renderB, RenderNames[1], Owner.RenderState == 1);
+            Header(graphics, "Motion", x, _motBounce.Y - HeaderH);
+            Chip(graphics, _motBounce, MotionNames[0], !Owner.LoopState);
+            Chip(graphics, _motLoop, MotionNames[1], Owner.LoopState);
+            Header(graphics, "Colour", x, _colUni.Y - HeaderH);
+            Chip(graphics, _colUni, ColourNames[0], Owner.ColorState == 0);
+            Chip(graphics, _colMag, ColourNames[1], Owner.ColorState == 1);
             // Gradient row (legend colour map when present) + Min/Max annotation.
-            _Header(graphics, _legendShown ? Owner.LegendLabel : "Gradient", x, _gradientRect.Y - HeaderH);
+            Header(graphics, _legendShown ? Owner.LegendLabel : "Gradient", x, _gradientRect.Y - HeaderH);
             // With no VsState, a temporary settings object is built from ColorModeState so the bar
             // still previews the selected preset.
             GradientBar(graphics, _gradientRect, Owner.VsState ?? new ALNOVIO.GH.Core.VisSettingsData { ColorMode = Owner.ColorModeState });
@@ -179,13 +179,13 @@ namespace ALNOVIO.GH.Components
         private static readonly string[] MotionNames = { "Bounce", "Loop" };
         private static readonly string[] ColourNames = { "Uniform", "Magnitude" };
 
-        private static void _Header(Graphics g, string t, float x, float y)
+        private static void Header(Graphics g, string t, float x, float y)
         {
             using (var b = new SolidBrush(Color.FromArgb(110, 110, 110)))
                 g.DrawString(t, GH_FontServer.Small, b, x, y);
         }
 
-        private static void _Button(Graphics g, RectangleF r, string t, bool active)
+        private static void Button(Graphics g, RectangleF r, string t, bool active)
         {
             using (var fill = new SolidBrush(active ? Color.FromArgb(22, 163, 74) : Color.FromArgb(228, 228, 228)))
                 g.FillRectangle(fill, r);
@@ -195,7 +195,7 @@ namespace ALNOVIO.GH.Components
                 g.DrawString(t, GH_FontServer.Standard, br, r, sf);
         }
 
-        private static void _Chip(Graphics g, RectangleF r, string t, bool active)
+        private static void Chip(Graphics g, RectangleF r, string t, bool active)
         {
             using (var fill = new SolidBrush(active ? Color.FromArgb(147, 51, 234) : Color.FromArgb(214, 214, 214)))
                 g.FillRectangle(fill, r);
@@ -205,7 +205,7 @@ namespace ALNOVIO.GH.Components
                 g.DrawString(t, GH_FontServer.Small, br, r, sf);
         }
 
-        private static void _Slider(Graphics g, RectangleF r, double t)
+        private static void Slider(Graphics g, RectangleF r, double t)
         {
             float mid = r.Y + r.Height / 2;
             using (var track = new Pen(Color.FromArgb(150, 150, 150), 3f))

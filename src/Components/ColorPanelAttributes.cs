@@ -21,7 +21,7 @@ namespace ALNOVIO.GH.Components
         /// </summary>
         private const int MinWidth = 160;
 
-        private IColorPanelHost H => Owner as IColorPanelHost;
+        private IColorPanelHost Host => Owner as IColorPanelHost;
 
         private RectangleF _gradientRect;
         private bool _legendShown;
@@ -37,7 +37,7 @@ namespace ALNOVIO.GH.Components
             RectangleF b = Bounds;
             if (b.Width < MinWidth) b.Width = MinWidth;
 
-            _legendShown = H != null && H.HasLegend;
+            _legendShown = Host != null && Host.HasLegend;
             // 32 for header and bar, 14 more for legend values, 4 padding: 36 or 50.
             _panelH = 32 + (_legendShown ? 14 : 0) + 4;
 
@@ -65,27 +65,27 @@ namespace ALNOVIO.GH.Components
         protected override void Render(GH_Canvas canvas, Graphics g, GH_CanvasChannel channel)
         {
             base.Render(canvas, g, channel);
-            if (channel != GH_CanvasChannel.Objects || H == null) return;
+            if (channel != GH_CanvasChannel.Objects || Host == null) return;
 
             float left = Bounds.X + 4f;
-            PanelWidgets.Header(g, _legendShown ? H.LegendLabel : "Gradient", left,
+            PanelWidgets.Header(g, _legendShown ? Host.LegendLabel : "Gradient", left,
                                 _gradientRect.Y - 14f);
             // Falls back to settings built from the colour mode when the host supplies none.
-            PanelWidgets.GradientBar(g, _gradientRect, H.VsState ?? new VisSettingsData { ColorMode = H.ColorModeState });
+            PanelWidgets.GradientBar(g, _gradientRect, Host.VsState ?? new VisSettingsData { ColorMode = Host.ColorModeState });
             if (_legendShown)
-                PanelWidgets.MinMax(g, _gradientRect, H.LegendMin, H.LegendMax);
+                PanelWidgets.MinMax(g, _gradientRect, Host.LegendMin, Host.LegendMax);
         }
 
         public override GH_ObjectResponse RespondToMouseDown(GH_Canvas canvas, GH_CanvasMouseEvent e)
         {
             // Only left clicks inside the gradient are handled; everything else goes to the
             // default component behaviour.
-            if (e.Button == MouseButtons.Left && H != null &&
+            if (e.Button == MouseButtons.Left && Host != null &&
                 _gradientRect.Contains(e.CanvasLocation))
             {
                 Owner.RecordUndoEvent("Colour scheme");
                 // Four schemes, wrapping from 3 back to 0.
-                H.ColorModeState = (H.ColorModeState + 1) % 4;
+                Host.ColorModeState = (Host.ColorModeState + 1) % 4;
                 Owner.ExpireSolution(true);
                 return GH_ObjectResponse.Handled;
             }

@@ -222,16 +222,16 @@ namespace ALNOVIO.GH.Components
             Point3d maxPt = Point3d.Origin, minPt = Point3d.Origin;
             bool any = false;
 
-            bool boxes = ModeState == 0 || ModeState == 2;
-            bool diagram = ModeState == 1 || ModeState == 2;
+            bool diagram = ModeState == 0 || ModeState == 2;
+            bool boxes = ModeState == 1 || ModeState == 2;
 
             foreach (DslnReader.Dsln d in defs)
             {
                 if (BaseState)
                     _baseCurves.Add(d.Curve);
-                if (diagram)
+                if (boxes)
                     BuildBoxSweep(d);
-                if (!boxes || d.Forces.Count < 2) continue;
+                if (!diagram || d.Forces.Count < 2) continue;
 
                 // Sorting by X keeps the outline and the fill strips in station order, whatever
                 // order the reader returned the forces in.
@@ -328,7 +328,7 @@ namespace ALNOVIO.GH.Components
             // An empty combined mesh is output as null rather than as a mesh with no faces.
             DA.SetData(1, combined.Faces.Count > 0 ? combined : null);
 
-            HasLegend = boxes;
+            HasLegend = diagram;
             LegendMin = rMin;
             LegendMax = rMax;
             LegendLabel = CompLabels[comp];

@@ -105,7 +105,7 @@ namespace ALNOVIO.GH.Components
                     p.Attributes.Bounds = new RectangleF(ob.X + growth, ob.Y, ob.Width, ob.Height);
                 }
 
-            float pad = Bounds.X + Pad, w = Bounds.Width - 2 * Pad;
+            float x = Bounds.X + Pad, w = Bounds.Width - 2 * Pad;
             float cw = (w - ChipGap) / 2;
             // Layout starts at the top of the added panel, already past the Show header, so every
             // rect lies in the strip appended to the bottom.
@@ -117,32 +117,32 @@ namespace ALNOVIO.GH.Components
             {
                 // Rects are RowH - 1 tall, leaving a one-unit gap so adjacent rows never share a
                 // boundary point for Contains.
-                _showRects[i]     = new RectangleF(pad, y, cw, RowH - 1);
+                _showRects[i]     = new RectangleF(x, y, cw, RowH - 1);
                 // Only indices 5..8 go in the right column; i == 4 (Springs) has no partner,
                 // leaving the right cell of the fifth row empty.
-                if (i < 4) _showRects[i + 5] = new RectangleF(pad + cw + ChipGap, y, cw, RowH - 1);
+                if (i < 4) _showRects[i + 5] = new RectangleF(x + cw + ChipGap, y, cw, RowH - 1);
                 y += RowH;
             }
             y += HeaderH;
-            _geomRects[0] = new RectangleF(pad, y, cw, RowH - 1);          // "Sections"
-            _geomRects[1] = new RectangleF(pad + cw + ChipGap, y, cw, RowH - 1); // "Thickness"
+            _geomRects[0] = new RectangleF(x, y, cw, RowH - 1);          // "Sections"
+            _geomRects[1] = new RectangleF(x + cw + ChipGap, y, cw, RowH - 1); // "Thickness"
             y += RowH;
-            _geomRects[2] = new RectangleF(pad, y, cw, RowH - 1);          // "Deform"
+            _geomRects[2] = new RectangleF(x, y, cw, RowH - 1);          // "Deform"
             y += RowH;
             y += HeaderH;                                                  // "Colour" header
             // Equals cw; kept as its own value for the two-chip Colour row.
             float col2 = (w - ChipGap) / 2;                                //  Type/Material chips
             for (int i = 0; i < 2; i++)
-                _colourRects[i] = new RectangleF(pad + i * (col2 + ChipGap), y, col2, ChipH);
+                _colourRects[i] = new RectangleF(x + i * (col2 + ChipGap), y, col2, ChipH);
             y += ChipH;
             y += RowH;                                                     // "Opacity" caption
-            _opacityRect = new RectangleF(pad, y, w, SliderH);              //  slider row
+            _opacityRect = new RectangleF(x, y, w, SliderH);              //  slider row
             y += SliderH;
             y += RowH;                                                     // "Edges" caption
             // Three chips with two gaps fill w exactly: 3 * ecw + 2 * ChipGap == w.
             float ecw = (w - 2 * ChipGap) / 3;                              //  chip row
             for (int i = 0; i < 3; i++)
-                _edgeRects[i] = new RectangleF(pad + i * (ecw + ChipGap), y, ecw, ChipH);
+                _edgeRects[i] = new RectangleF(x + i * (ecw + ChipGap), y, ecw, ChipH);
         }
 
         protected override void Render(GH_Canvas canvas, Graphics g, GH_CanvasChannel channel)
@@ -151,25 +151,25 @@ namespace ALNOVIO.GH.Components
             // Panel drawing happens only on the Objects channel; other channels get just the base
             // rendering.
             if (channel != GH_CanvasChannel.Objects || Host == null) return;
-            float pad = Bounds.X + Pad;
+            float x = Bounds.X + Pad;
             // Headers are placed relative to the first rect of each section, so they follow any
             // change in Layout without separate coordinates.
-            Header(g, "Show", pad, _showRects[0].Y - HeaderH);
+            Header(g, "Show", x, _showRects[0].Y - HeaderH);
             bool[] onS = { Host.ShowBeams, Host.ShowQuads, Host.ShowCables, Host.ShowTrusses,
                            Host.ShowSprings, Host.ShowTendons, Host.ShowConstraints, Host.ShowSupports,
                            Host.ShowReactions };
             for (int i = 0; i < 9; i++) Check(g, _showRects[i], ShowNames[i], onS[i]);
-            Header(g, "Geometry", pad, _geomRects[0].Y - HeaderH);
+            Header(g, "Geometry", x, _geomRects[0].Y - HeaderH);
             bool[] onG = { Host.BeamSections, Host.QuadThickness, Host.DeformState };
             for (int i = 0; i < 3; i++) Check(g, _geomRects[i], GeomNames[i], onG[i]);
-            Header(g, "Colour", pad, _colourRects[0].Y - HeaderH);
+            Header(g, "Colour", x, _colourRects[0].Y - HeaderH);
             // Highlighted chip is the one whose index equals the stored state; a state outside
             // 0..1 highlights nothing.
             for (int i = 0; i < 2; i++) Chip(g, _colourRects[i], ColourNames[i], i == Host.ColourByState);
             // Label shows opacity as a rounded percentage, e.g. 0.374 gives "37%".
-            Header(g, $"Opacity  {(int)Math.Round(Host.OpacityState * 100)}%", pad, _opacityRect.Y - HeaderH);
+            Header(g, $"Opacity  {(int)Math.Round(Host.OpacityState * 100)}%", x, _opacityRect.Y - HeaderH);
             Slider(g, _opacityRect, Host.OpacityState);
-            Header(g, "Edges", pad, _edgeRects[0].Y - HeaderH);
+            Header(g, "Edges", x, _edgeRects[0].Y - HeaderH);
             for (int i = 0; i < 3; i++) Chip(g, _edgeRects[i], EdgeNames[i], i == Host.EdgesState);
         }
 

@@ -70,7 +70,7 @@ namespace ALNOVIO.GH.Components
             if (b.Width < MinWidth) b.Width = MinWidth;
 
             int mode = Host?.ModeState ?? (int)ViewMode.Mesh;
-            bool stressOut = mode == (int)ViewMode.Stresses || mode == (int)ViewMode.Forces
+            bool hasChips = mode == (int)ViewMode.Stresses || mode == (int)ViewMode.Forces
                           || mode == (int)ViewMode.Mesh;
 
             int nChips = mode == (int)ViewMode.Stresses ? StressLabels.Length
@@ -78,7 +78,7 @@ namespace ALNOVIO.GH.Components
                        : mode == (int)ViewMode.Mesh ? MeshLabels.Length : 0;
             // Each row holds three chips, so rounding up gives the row count: 7 stress labels make
             // (7 + 2) / 3 = 3 rows, and 8 force labels also make 3.
-            int compRows = stressOut ? (nChips + 2) / 3 : 0;
+            int compRows = hasChips ? (nChips + 2) / 3 : 0;
             // This range test depends on the ViewMode order, where Displacement through Stresses
             // are contiguous and Mesh lies outside it. Reordering the enum changes which modes
             // show the fill, isoline and level rows.
@@ -92,7 +92,7 @@ namespace ALNOVIO.GH.Components
             // This height sum must match the y-advances in the rect pass below, step for step. If
             // a term changes here but not there, the controls drift away from their headers or
             // fall off the bottom.
-            if (stressOut) _panelH += 14 + compRows * (ChipH + 3);
+            if (hasChips) _panelH += 14 + compRows * (ChipH + 3);
             if (_fibreShown) _panelH += 14 + ChipH;
             if (_contourShown) _panelH += 3 * (14 + ChipH);
             _panelH += 18 + 16 + Pad;          // opacity
@@ -140,7 +140,7 @@ namespace ALNOVIO.GH.Components
             // Render and the mouse handler both read this flag to pick the right property.
             _chipsMeshColor = mode == (int)ViewMode.Mesh;
             _chipHeader = mode == (int)ViewMode.Mesh ? "Colour by" : "Component";
-            if (stressOut)
+            if (hasChips)
             {
                 ty += HeaderH;
                 // Three equal chips share the width minus two gaps. For example, w = 168 gives

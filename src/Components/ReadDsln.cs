@@ -54,8 +54,8 @@ namespace ALNOVIO.GH.Components
 
         protected override void SolveWithCdb(IGH_DataAccess DA, CdbWrapper cdb)
         {
-            int ltc = 0;
-            DA.GetData(1, ref ltc);
+            int lc = 0;
+            DA.GetData(1, ref lc);
 
             var defs = DslnReader.ReadDefs(cdb);
             if (defs.Count == 0)
@@ -66,7 +66,7 @@ namespace ALNOVIO.GH.Components
 
             // Forces are filled into the same defs objects, so this must run before the trees are
             // built; otherwise every element's Forces feeds nothing into the trees.
-            if (ltc > 0) DslnReader.ReadForces(cdb, ltc, defs);
+            if (lc > 0) DslnReader.ReadForces(cdb, lc, defs);
 
             var tX = new Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_Number>();
             var tN = new Grasshopper.Kernel.Data.GH_Structure<Grasshopper.Kernel.Types.GH_Number>();
@@ -124,7 +124,7 @@ namespace ALNOVIO.GH.Components
             if (missing > 0)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"{missing} design element(s) had no resolvable geometry.");
             // The load case is shown only when forces were requested, e.g. "12 DSLN · LC 3".
-            Message = $"{defs.Count} DSLN" + (ltc > 0 ? $" · LC {ltc}" : "");
+            Message = $"{defs.Count} DSLN" + (lc > 0 ? $" · LC {lc}" : "");
         }
     }
 }

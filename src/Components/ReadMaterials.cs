@@ -89,23 +89,23 @@ namespace ALNOVIO.GH.Components
             foreach (var nr in nums)
             {
                 string title = ""; int mtyp = 0, cls = 0;
-                double Ee = 0, nn = 0, Gg = 0, gg = 0, a = 0, sg = 0, f1 = 0, f2 = 0;
+                double modulus = 0, poisson = 0, shear = 0, weight = 0, thermal = 0, safety = 0, strength = 0, strengthK = 0;
                 bool hasProps = false;
                 int len;
                 // Repeated GetRaw calls walk through successive records of the same key until a
                 // nonzero return.
                 while (cdb.GetRaw(CdbRecords.KwhMaterials, nr, buf, out len, 1) == 0)
                 {
-                    int kwh = I(buf, 0);
+                    int kind = I(buf, 0);
                     // The header needs at least 12 bytes to read type and class; the title is cut
                     // off at the end of the record.
-                    if (kwh == 0 && len >= 12)
+                    if (kind == 0 && len >= 12)
                     {
                         mtyp = I(buf, 4);
                         cls  = I(buf, 8);
                         title = Txt(buf, 12, Math.Min(17, (len - 12) / 4));
                     }
-                    else if (kwh == 1) // properties
+                    else if (kind == 1) // properties
                     {
                         // The last float read is at offset 64, so 68 bytes are needed; a shorter
                         // record leaves all properties at 0.
@@ -113,22 +113,22 @@ namespace ALNOVIO.GH.Components
                         {
                             // hasProps is set here but no output reads it.
                             hasProps = true;
-                            Ee    = F(buf, 12);
-                            nn    = F(buf, 16);
-                            Gg    = F(buf, 20);
-                            gg    = F(buf, 28);
-                            a     = F(buf, 36);
-                            sg    = F(buf, 56);
-                            f1    = F(buf, 60);
-                            f2    = F(buf, 64);
+                            modulus   = F(buf, 12);
+                            poisson   = F(buf, 16);
+                            shear     = F(buf, 20);
+                            weight    = F(buf, 28);
+                            thermal   = F(buf, 36);
+                            safety    = F(buf, 56);
+                            strength  = F(buf, 60);
+                            strengthK = F(buf, 64);
                         }
                     }
                 }
                 // Materials without a header or property record are still listed, with an empty
                 // title and zeros.
                 nrs.Add(nr); titles.Add(title); types.Add(mtyp); klass.Add(cls);
-                E.Add(Ee); nu.Add(nn); G.Add(Gg); gam.Add(gg); alpha.Add(a);
-                safe.Add(sg); fm.Add(f1); fk.Add(f2);
+                E.Add(modulus); nu.Add(poisson); G.Add(shear); gam.Add(weight); alpha.Add(thermal);
+                safe.Add(safety); fm.Add(strength); fk.Add(strengthK);
             }
 
             if (nrs.Count == 0) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No materials (kwh=1) found."); return; }

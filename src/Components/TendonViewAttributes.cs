@@ -35,7 +35,7 @@ namespace ALNOVIO.GH.Components
             base.Layout();
             // Right edge before widening; the difference after the minimum width is applied is how
             // far the output grips must move.
-            float restoreRight = Bounds.Right;
+            float oldRight = Bounds.Right;
             var b = Bounds;
             // Only widens, never narrows, so a component already wider than the panel keeps its
             // width.
@@ -57,7 +57,7 @@ namespace ALNOVIO.GH.Components
             Bounds = b;
             // Output params are laid out against the old right edge by base.Layout; they are
             // shifted by the same amount so they stay on the widened border.
-            float widen = Bounds.Right - restoreRight;
+            float widen = Bounds.Right - oldRight;
             if (widen > 0 && Owner != null)
                 foreach (var p in Owner.Params.Output)
                 {

@@ -26,7 +26,7 @@ namespace ALNOVIO.GH.Components
         protected override void Layout()
         {
             base.Layout();
-            float restoreRight = Bounds.Right;
+            float oldRight = Bounds.Right;
             var b = Bounds;
             // Only widens; the grips are then shifted by the same amount, as in the tendon panel.
             if (b.Width < MinWidth) b.Width = MinWidth;
@@ -35,7 +35,7 @@ namespace ALNOVIO.GH.Components
             _panelH = 116f;
             b.Height += _panelH;
             Bounds = b;
-            float widen = Bounds.Right - restoreRight;
+            float widen = Bounds.Right - oldRight;
             if (widen > 0 && Owner != null)
                 foreach (var p in Owner.Params.Output)
                 {

@@ -118,7 +118,7 @@ namespace ALNOVIO.GH.Core
         {
             // Id 0 means no geometry reference and returns no curve.
             if (geomId == 0) return null;
-            int nc = -1;
+            int degree = -1;
             double[] knots = null;
             var pts = new List<Point4d>();
             var buf = new byte[262144];
@@ -131,7 +131,7 @@ namespace ALNOVIO.GH.Core
                 int kind = I(buf, 0);
                 if (kind == 190) // NURBS header: word[1] = degree, doubles from byte 8 = knot vector
                 {
-                    nc = I(buf, 4);
+                    degree = I(buf, 4);
                     // Every double after the 8-byte header is a knot; e.g. len 72 gives 8 knots.
                     int nk = (len - 8) / 8;
                     knots = new double[nk];
@@ -145,19 +145,18 @@ namespace ALNOVIO.GH.Core
                     pts.Add(new Point4d(D(buf, 16), D(buf, 24), D(buf, 32), w));
                 }
             }
-            // Here nc is treated as the degree, so a curve needs at least degree + 1 control
-            // points; otherwise no curve.
-            if (nc < 1 || pts.Count < nc + 1) return null;
-            var crv = new NurbsCurve(3, true, nc + 1, pts.Count);
+            // A curve needs at least degree + 1 control points; otherwise no curve.
+            if (degree < 1 || pts.Count < degree + 1) return null;
+            var crv = new NurbsCurve(3, true, degree + 1, pts.Count);
             for (int k = 0; k < pts.Count; k++) crv.Points.SetPoint(k, pts[k].X, pts[k].Y, pts[k].Z, pts[k].W);
             // Rhino stores count + degree - 1 knots, without the two outer superfluous ones; e.g.
             // 4 points at degree 3 need 6 knots. A stored full vector (count + degree + 1, the 8
             // knots above) starts with a superfluous knot, which is skipped.
-            int nk2 = pts.Count + nc - 1;
-            if (knots != null && knots.Length >= nk2)
+            int knotCount = pts.Count + degree - 1;
+            if (knots != null && knots.Length >= knotCount)
             {
-                int off = knots.Length >= nk2 + 2 ? 1 : 0;
-                for (int k = 0; k < nk2; k++) crv.Knots[k] = knots[k + off];
+                int off = knots.Length >= knotCount + 2 ? 1 : 0;
+                for (int k = 0; k < knotCount; k++) crv.Knots[k] = knots[k + off];
             }
             else crv.Knots.CreateUniformKnots(1.0);
             // Inconsistent knots make the curve invalid, and the caller then gets null rather than

@@ -44,7 +44,7 @@ namespace ALNOVIO.GH.Core
             var buf = new byte[65536];
 
             // 1. Initial prestress along the curve: KWH 100, key 5
-            var initSamples = new Dictionary<long, List<(Point3d pos, double n, double dx)>>();
+            var initSamples = new Dictionary<long, List<(Point3d pos, double force, double area)>>();
             while (true)
             {
                 if (cdb.GetRaw(KwhBeam, KwlBeamTendon, buf, out int L, 1) != 0) break;
@@ -63,7 +63,7 @@ namespace ALNOVIO.GH.Core
             }
 
             // 2. Additional stresses of the load case, same line+node key
-            var deltaSamples = new Dictionary<long, List<(double stn, double n)>>();
+            var deltaSamples = new Dictionary<long, List<(double stn, double stress)>>();
             while (true)
             {
                 if (cdb.GetRaw(KwhCreep, lc, buf, out int L, 1) != 0) break;
@@ -84,24 +84,24 @@ namespace ALNOVIO.GH.Core
             {
                 // Results are grouped by the node number from the low 20 bits; samples from
                 // different lines sharing a node end up in one list.
-                int tendon = (int)(kv.Key & 0xFFFFF);
+                int node = (int)(kv.Key & 0xFFFFF);
                 var init = kv.Value;
                 deltaSamples.TryGetValue(kv.Key, out var delta);
                 var deltaSorted = delta != null
                     ? delta.OrderBy(c => c.stn).ToList()
                     : null;
-                if (!merged.TryGetValue(tendon, out var ds))
-                    merged[tendon] = ds = new List<Sample>();
+                if (!merged.TryGetValue(node, out var ds))
+                    merged[node] = ds = new List<Sample>();
 
                 for (int i = 0; i < init.Count; i++)
                 {
-                    double a0 = init[i].n, A = init[i].dx;
+                    double force = init[i].force, area = init[i].area;
                     // Force over area, divided by 1000; a zero or near-zero area gives an initial
                     // stress of 0 instead of infinity.
-                    double s0 = A > 1e-9 ? a0 / A / 1000.0 : 0;
+                    double s0 = area > 1e-9 ? force / area / 1000.0 : 0;
                     // Pairing is by index: the i-th initial sample takes the i-th additional
                     // stress in station order; missing extra entries count as 0.
-                    double dn = deltaSorted != null && i < deltaSorted.Count ? deltaSorted[i].n : 0;
+                    double dn = deltaSorted != null && i < deltaSorted.Count ? deltaSorted[i].stress : 0;
                     ds.Add(new Sample { Pos = init[i].pos, Initial = s0, Delta = dn, Stress = s0 + dn });
                 }
             }
