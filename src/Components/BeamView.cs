@@ -31,7 +31,6 @@ namespace ALNOVIO.GH.Components
         internal string LegendLabel = "";
         internal bool HasLegend;
         internal double LegendMin, LegendMax;
-        private VisSettingsData _vs = VisSettingsData.Default;
         internal VisSettingsData VsState = VisSettingsData.Default;
 
         private readonly List<Mesh> _meshes = new List<Mesh>();
@@ -136,7 +135,6 @@ namespace ALNOVIO.GH.Components
             // custom gradient: a list of colours from GH (empty → panel preset)
             var customGrad = new List<Color>();
             if (DA.GetDataList(3, customGrad) && customGrad.Count > 0) vs.CustomGradient = customGrad;
-            _vs = vs;       // cache so Draw* can rebuild vertex colours when panel settings change
             VsState = vs;
             double scale = 1.0;
             DA.GetData(4, ref scale);

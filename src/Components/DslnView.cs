@@ -180,7 +180,7 @@ namespace ALNOVIO.GH.Components
 
             // Values read from a file may lie outside 0..5. Clamping here keeps CompLabels and
             // Component indexing in range.
-            int comp = Math.Max(0, Math.Min((int)ComponentState,
+            int comp = Math.Max(0, Math.Min(ComponentState,
                 CompLabels.Length - 1));
 
             // global max/min of the viewed component — drives the colours and the

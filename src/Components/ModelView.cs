@@ -130,10 +130,8 @@ namespace ALNOVIO.GH.Components
             pManager.AddTextParameter("Summary", "S", "Model summary", GH_ParamAccess.item);
         }
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct NodeScope { public System.Collections.Generic.Dictionary<int, Point3d> nodes; public ModelView owner; public System.Collections.Generic.Dictionary<int, Core.SectionResultReader.NodeDisp> disp; public double defScale; public int grp, divisor; }
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        private struct QuadMeshScope { public System.Collections.Generic.Dictionary<int, int> vmap; public Mesh qm; }
+        private struct NodeScope { public Dictionary<int, Point3d> nodes; public Dictionary<int, SectionResultReader.NodeDisp> disp; public double defScale; public int grp, divisor; }
+        private struct QuadMeshScope { public Dictionary<int, int> vmap; public Mesh qm; }
 
         /// <summary>Material preview palette.</summary>
         private static readonly Color[] MatPalette =
@@ -143,9 +141,8 @@ namespace ALNOVIO.GH.Components
         };
         private Point3d NodePosition(int node, ref NodeScope a)
         {
-            Point3d p;
             // A node id that is not in the map falls back to the origin rather than throwing.
-            p = a.nodes.TryGetValue(node, out var basePt) ? basePt : Point3d.Origin;
+            Point3d p = a.nodes.TryGetValue(node, out var basePt) ? basePt : Point3d.Origin;
             // Displacements apply only when Deform is on and results were loaded, scaled by
             // defScale, e.g. Uz = -0.02 with scale 50 moves the node down by 1.
             if (DeformState && a.disp != null
@@ -192,7 +189,7 @@ namespace ALNOVIO.GH.Components
             // SupportFinder reads the node table as well, so the nodes come from it rather than
             // from a second read of 20/0.
             HashSet<int> supported = SupportFinder.Build(cdb, out var nodes);
-            var a = new NodeScope { nodes = nodes, owner = this, defScale = defScale, grp = grp, divisor = GroupHelper.GetDivisor(cdb) };
+            var a = new NodeScope { nodes = nodes, defScale = defScale, grp = grp, divisor = GroupHelper.GetDivisor(cdb) };
             // The load case's node records hold both the displacements and the support reactions.
             if (DeformState || ShowReactions) a.disp = SectionResultReader.ReadDisplacements(cdb, lc);
 

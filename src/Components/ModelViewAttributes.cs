@@ -130,10 +130,8 @@ namespace ALNOVIO.GH.Components
             _geomRects[2] = new RectangleF(x, y, cw, RowH - 1);          // "Deform"
             y += RowH;
             y += HeaderH;                                                  // "Colour" header
-            // Equals cw; kept as its own value for the two-chip Colour row.
-            float col2 = (w - ChipGap) / 2;                                //  Type/Material chips
             for (int i = 0; i < 2; i++)
-                _colourRects[i] = new RectangleF(x + i * (col2 + ChipGap), y, col2, ChipH);
+                _colourRects[i] = new RectangleF(x + i * (cw + ChipGap), y, cw, ChipH);
             y += ChipH;
             y += RowH;                                                     // "Opacity" caption
             _opacityRect = new RectangleF(x, y, w, SliderH);              //  slider row

@@ -34,7 +34,7 @@ namespace ALNOVIO.GH.Components
             pManager.AddLineParameter("Lines", "Ln", "Beam centrelines (parallel to Numbers)", GH_ParamAccess.list);
         }
 
-        protected override void SolveWithCdb(IGH_DataAccess DA, ALNOVIO.GH.Core.CdbWrapper cdb)
+        protected override void SolveWithCdb(IGH_DataAccess DA, CdbWrapper cdb)
         {
             var numbers = new List<GH_Integer>();
             var groups = new List<GH_Integer>();
@@ -65,9 +65,7 @@ namespace ALNOVIO.GH.Components
                 n2.Add(new GH_Integer(b.N2));
                 secs.Add(new GH_Integer(b.SectionNumber));
                 var (sp, ep) = geo.Value;
-                // The end points are copied into Rhino's Point3d by coordinates.
-                lines.Add(new GH_Line(new Line(new Point3d(sp.X, sp.Y, sp.Z),
-                                                      new Point3d(ep.X, ep.Y, ep.Z))));
+                lines.Add(new GH_Line(new Line(sp, ep)));
             }
 
             DA.SetDataList(0, numbers);

@@ -90,7 +90,6 @@ namespace ALNOVIO.GH.Components
             {
                 string title = ""; int mtyp = 0, cls = 0;
                 double modulus = 0, poisson = 0, shear = 0, weight = 0, thermal = 0, safety = 0, strength = 0, strengthK = 0;
-                bool hasProps = false;
                 int len;
                 // Repeated GetRaw calls walk through successive records of the same key until a
                 // nonzero return.
@@ -111,8 +110,6 @@ namespace ALNOVIO.GH.Components
                         // record leaves all properties at 0.
                         if (len >= 68)
                         {
-                            // hasProps is set here but no output reads it.
-                            hasProps = true;
                             modulus   = F(buf, 12);
                             poisson   = F(buf, 16);
                             shear     = F(buf, 20);

@@ -220,10 +220,7 @@ namespace ALNOVIO.GH.Components
                 Func<double, Color> colFn = null;
                 if (mode == 1 && t.Factor.Count > 0)
                 {
-                    // Copies the loop variable into its own local so that each tendon's colour
-                    // callback keeps its own record.
-                    var capture = t;
-                    colFn = u => Color.FromArgb(alpha, vs.GetColor(InterpFactor(capture, u), lo, hi));
+                    colFn = u => Color.FromArgb(alpha, vs.GetColor(InterpFactor(t, u), lo, hi));
                 }
                 else if (useStage && tss != null && tss.Count > 0)
                 {

@@ -332,7 +332,7 @@ namespace ALNOVIO.GH.Core
             // DOUBLE NURBS data wins over REAL; a curve needs at least degree + 1 control points.
             if (degD >= 1 && cpD.Count >= degD + 1)
             {
-                var c = Nurbs(degD, cpD, knotsD?.Select(x => x).ToArray());
+                var c = Nurbs(degD, cpD, knotsD);
                 if (c != null) return c;
             }
             if (degS >= 1 && cpS.Count >= degS + 1)
