@@ -88,17 +88,17 @@ namespace ALNOVIO.GH.Components
 
             // Panel height from what is visible now.
             _panelH = HeaderH + ModeNames.Length * RowH
-                    + 4 + RowH + RowH; // checks
+                    + Pad + RowH + RowH; // checks
             // This height sum must match the y-advances in the rect pass below, step for step. If
             // a term changes here but not there, the controls drift away from their headers or
             // fall off the bottom.
-            if (hasChips) _panelH += 14 + compRows * (ChipH + 3);
-            if (_fibreShown) _panelH += 14 + ChipH;
-            if (_contourShown) _panelH += 3 * (14 + ChipH);
+            if (hasChips) _panelH += HeaderH + compRows * (ChipH + ChipGap);
+            if (_fibreShown) _panelH += HeaderH + ChipH;
+            if (_contourShown) _panelH += 3 * (HeaderH + ChipH);
             _panelH += 18 + 16 + Pad;          // opacity
             _panelH += 18 + ChipH;              // edges
             _panelH += 18 + BarH;               // gradient
-            if (_legendShown) _panelH += 14;    // legend endpoints row
+            if (_legendShown) _panelH += TextH; // legend endpoints row
             _panelH += Pad;
 
             // The panel is stacked under the base component body, so the rect pass starts at
