@@ -254,7 +254,7 @@ namespace ALNOVIO.GH.Components
         };
 
         /// <summary>
-        /// The index here is counted from SigC as 0, so ResultState 6 maps to 0 and 13 maps to 7.
+        /// The index here is counted from SigC as 0, so ComponentState 6 maps to 0 and 13 maps to 7.
         /// Any index outside 0..7 falls back to Sigv.
         /// </summary>
         private static double GetStressValue(CBeamStress s, int type) => type switch

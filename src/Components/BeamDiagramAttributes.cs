@@ -10,8 +10,8 @@ using ALNOVIO.GH.Core;
 namespace ALNOVIO.GH.Components
 {
     /// <summary>
-    /// Panel UI de BeamDiagram: selector de resultado (Forces/Stresses) y componente,
-    /// Filled/Values, direccion de ploteo y modo de gradiente; clics mutan estado y expiran la solucion.
+    /// Panel UI of BeamDiagram: result selector (Forces/Stresses) and component, Filled/Values,
+    /// plot direction and gradient mode; clicks change the state and expire the solution.
     /// </summary>
     public class BeamDiagramAttributes : GH_ComponentAttributes
     {

@@ -27,7 +27,7 @@ namespace ALNOVIO.GH.Components
         internal double OpacityState = 1.0;      // 1 = solid, 0 = fully transparent
         internal int EdgesState = 1;             // 0 off, 1 creases only, 2 full wireframe
         internal int CrossColorState;            // 0 uniform, 1 by sect material, 2 by group
-        internal int ComponentState = 4; // default Mx
+        internal int ComponentState = 4; // default My
         internal string LegendLabel = "";
         internal bool HasLegend;
         internal double LegendMin, LegendMax;
@@ -125,7 +125,7 @@ namespace ALNOVIO.GH.Components
             if (!GetLoadCase(DA, out int loadCase)) return;
 
             // Mode / component / deform come from the panel (right-click this component);
-            // defaults are cross-section + Mx (component 4), deform on.
+            // defaults are cross-section + My (component 4), deform on.
             int mode = ModeState;
             int component = ComponentState;
             bool deform = DeformState;

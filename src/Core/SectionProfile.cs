@@ -5,21 +5,21 @@ using Rhino.Geometry;
 namespace ALNOVIO.GH.Core
 {
     /// <summary>
-    /// Параметричний поперечний переріз прута: замкнені контури (Loops), тонкостінні полоси з
-    /// товщиною (Panels) і кільця/труби (Circles). Між двома перерізами будується лофт або меш-перехід.
+    /// Parametric cross-section of a bar: closed loops (Loops), thin-walled strips with a
+    /// thickness (Panels) and rings/tubes (Circles). Between two sections a loft or a mesh transition is built.
     /// </summary>
     public sealed class SectionProfile
     {
-        /// <summary>Замкнені контури у локальній площині перерізу.</summary>
+        /// <summary>Closed loops in the section's local plane.</summary>
         public readonly List<List<Point2d>> Loops = new List<List<Point2d>>();
         /// <summary>
         /// Parallel to Loops by index; ToSolids, Loft and the meshing paths never read it, so a
         /// hole only shows up where CreatePlanarBreps nests it inside an outer loop.
         /// </summary>
         public readonly List<bool> LoopIsHole = new List<bool>();
-        /// <summary>Сегменти полос (осьова лінія + товщина).</summary>
+        /// <summary>Strip segments (centre line + thickness).</summary>
         public readonly List<PanelSeg> Panels = new List<PanelSeg>();
-        /// <summary>Кільця/труби: зовнішній радіус R (і внутрішній Ri якщо >0).</summary>
+        /// <summary>Rings/tubes: outer radius R (and inner Ri when > 0).</summary>
         public readonly List<CircleSeg> Circles = new List<CircleSeg>();
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace ALNOVIO.GH.Core
 
         public int SectionNr;
         public int Material;
-        /// <summary>Кеш меша торця (CapMeshLocal).</summary>
+        /// <summary>Cached end-cap mesh (CapMeshLocal).</summary>
         private Mesh _capMesh;
         /// <summary>
         /// Separate from _capMesh so that a failed build (null) is cached too and never retried;
@@ -82,7 +82,7 @@ namespace ALNOVIO.GH.Core
             return new Polyline(pts).ToPolylineCurve();
         }
 
-        /// <summary>4-точковий замкнений UV-контур сегмента полоси довільної орієнтації.</summary>
+        /// <summary>Closed 4-point UV loop of a strip segment in any orientation.</summary>
         private static List<Point2d> PanelLoop(PanelSeg pan)
         {
             var d = pan.B - pan.A;
@@ -105,8 +105,8 @@ namespace ALNOVIO.GH.Core
         }
 
         /// <summary>
-        /// Екструдує цей профіль від площини startPlane уздовж вектора axis. Повертає Brep'и:
-        /// контури разом, кожну полосу й кожне кільце окремо.
+        /// Extrudes this profile from the plane startPlane along the vector axis. Returns Breps: the
+        /// loops together, each strip and each ring separately.
         /// </summary>
         public List<Brep> ToSolids(Plane startPlane, Vector3d axis, double scale, double tol)
         {
@@ -129,7 +129,7 @@ namespace ALNOVIO.GH.Core
                 var breps = ExtrudeRegion(new List<Curve> { crv }, axis, tol);
                 if (breps != null) result.AddRange(breps);
             }
-            // Кільця/труби: NurbsSurface (кола не теселюємо).
+            // Rings/tubes: NurbsSurface (circles are not tessellated).
             foreach (var ci in Circles)
             {
                 if (ci.R <= 1e-9) continue;
@@ -143,8 +143,8 @@ namespace ALNOVIO.GH.Core
         }
 
         /// <summary>
-        /// Екструдує плоску область: два плоскі торці та бічні стінки з кожного контура, потім зшиває.
-        /// Якщо зшити не вдалося — повертає окремі частини.
+        /// Extrudes a planar region: two planar caps and side walls from each loop, then joins them.
+        /// If the join fails, returns the separate parts.
         /// </summary>
         private static List<Brep> ExtrudeRegion(List<Curve> boundary, Vector3d axis, double tol)
         {
@@ -183,8 +183,8 @@ namespace ALNOVIO.GH.Core
         }
 
         /// <summary>
-        /// Лофт між двома профілями у площинах pa і pb (між відповідними контурами, полосами й кільцями).
-        /// Повертає null, якщо кількість контурів/полос/кіл або точок у контурах не збігається.
+        /// Loft between two profiles in the planes pa and pb (between matching loops, strips and rings).
+        /// Returns null when the number of loops/strips/circles, or of points in the loops, differs.
         /// </summary>
         public static List<Brep> Loft(SectionProfile a, Plane pa, SectionProfile b, Plane pb, double scale, double tol)
         {
@@ -229,7 +229,7 @@ namespace ALNOVIO.GH.Core
                 AddCaps(new List<Curve> { c1 }, new List<Curve> { c2 }, tol, ruled);
                 AddJoined(ruled, tol, output);
             }
-            // Кола/труби — лофт кожного кільцевого контура (кола не теселюємо).
+            // Circles/tubes: a loft of each ring loop (circles are not tessellated).
             for (int ci = 0; ci < a.Circles.Count; ci++)
             {
                 var c1 = CircleCurves(a.Circles[ci], pa, scale);
@@ -246,7 +246,7 @@ namespace ALNOVIO.GH.Core
         }
 
         /// <summary>
-        /// Прямий (лінійчатий) лофт між двома відповідними кривими.
+        /// Straight (ruled) loft between two matching curves.
         /// </summary>
         private static void AddLoft(Curve a, Curve b, List<Brep> parts)
         {
@@ -265,8 +265,8 @@ namespace ALNOVIO.GH.Core
         }
 
         /// <summary>
-        /// Зшиває набір Brep-частин (лофт + торцеві кришки) і додає результат до output.
-        /// При невдачі додає вихідні частини.
+        /// Joins a set of Brep parts (loft + end caps) and adds the result to output.
+        /// If the join fails, adds the original parts.
         /// </summary>
         private static void AddJoined(List<Brep> parts, double tol, List<Brep> output)
         {
@@ -291,8 +291,8 @@ namespace ALNOVIO.GH.Core
         }
 
         /// <summary>
-        /// Будує меш-перехід між двома перерізами (Loops/Panels/Circles; кола — 24 сегменти).
-        /// Якщо кількість об'єктів не збігається, обидва кінці беруться з перерізу a.
+        /// Builds a mesh transition between two sections (Loops/Panels/Circles; circles have 24 segments).
+        /// If the object counts differ, both ends are taken from section a.
         /// </summary>
         public static Mesh ToMeshDirect(SectionProfile a, Plane pa, SectionProfile b, Plane pb)
         {
@@ -320,7 +320,7 @@ namespace ALNOVIO.GH.Core
             return mesh;
         }
 
-        /// <summary>З'єднує два контури смугою чотирикутників; за різної кількості точок рівномірно їх переписує.</summary>
+        /// <summary>Joins two loops with a band of quads; with different point counts, resamples them evenly.</summary>
         private static void AddBand(Mesh mesh, List<Point2d> loopA, List<Point2d> loopB, Plane pa, Plane pb)
         {
             var a = TrimClosing(loopA);
@@ -350,7 +350,7 @@ namespace ALNOVIO.GH.Core
             }
         }
 
-        /// <summary>Прибирає останню точку контуру, якщо вона повторює першу.</summary>
+        /// <summary>Drops the loop's last point when it repeats the first.</summary>
         private static List<Point2d> TrimClosing(List<Point2d> loop)
         {
             if (loop == null || loop.Count < 2) return loop;
@@ -359,7 +359,7 @@ namespace ALNOVIO.GH.Core
             return loop;
         }
 
-        /// <summary>Переписує замкнений контур у N точок, рівномірно розподілених по довжині.</summary>
+        /// <summary>Resamples a closed loop into N points spread evenly along its length.</summary>
         private static List<Point2d> Resample(List<Point2d> loop, int n)
         {
             int m = loop.Count;
@@ -408,8 +408,8 @@ namespace ALNOVIO.GH.Core
         }
 
         /// <summary>
-        /// Плоский меш торця перерізу в локальній площині YZ (з усіх граничних кривих).
-        /// Будується один раз і кешується.
+        /// Planar end-cap mesh of the section in the local YZ plane (from all boundary curves).
+        /// Built once and cached.
         /// </summary>
         public Mesh CapMeshLocal()
         {

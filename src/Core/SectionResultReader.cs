@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace ALNOVIO.GH.Core
 {
     /// <summary>
-    /// Читає результати розрахунку з відкритої CDB: переміщення й реакції у вузлах,
-    /// зусилля й напруження у стержнях та пластинах.
+    /// Reads analysis results from an open CDB: node displacements and reactions, beam and quad
+    /// forces and stresses.
     /// </summary>
     public static class SectionResultReader
     {
@@ -12,7 +12,7 @@ namespace ALNOVIO.GH.Core
         {
             public double Ux, Uy, Uz;
             public double Rx, Ry, Rz;
-            /// <summary>Реакція на опорі — сила/момент.</summary>
+            /// <summary>Support reaction: force / moment.</summary>
             public double Px, Py, Pz;
             public double Mx, My, Mz;
             /// <summary>
@@ -23,7 +23,7 @@ namespace ALNOVIO.GH.Core
             public double ReactionMoment => System.Math.Sqrt(Mx * Mx + My * My + Mz * Mz);
         }
 
-        /// <summary>Переміщення й реакції на опорі у вузлах для випадку навантаження lc.</summary>
+        /// <summary>Node displacements and support reactions for load case lc.</summary>
         public static Dictionary<int, NodeDisp> ReadDisplacements(CdbWrapper cdb, int lc)
         {
             var result = new Dictionary<int, NodeDisp>();
@@ -43,7 +43,7 @@ namespace ALNOVIO.GH.Core
             return result;
         }
 
-        /// <summary>Зусилля у стержнях (макс. за модулем серед усіх записів стержня).</summary>
+        /// <summary>Beam forces (the largest by magnitude among the beam's records).</summary>
         public static Dictionary<int, double> ReadBeamForces(CdbWrapper cdb, int lc, int component)
         {
             var result = new Dictionary<int, double>();
@@ -75,7 +75,7 @@ namespace ALNOVIO.GH.Core
             }
         }
 
-        /// <summary>Напруження у стержнях (макс. за модулем серед усіх записів стержня).</summary>
+        /// <summary>Beam stresses (the largest by magnitude among the beam's records).</summary>
         public static Dictionary<int, double> ReadBeamStress(CdbWrapper cdb, int lc, int component)
         {
             var result = new Dictionary<int, double>();
@@ -89,7 +89,7 @@ namespace ALNOVIO.GH.Core
             return result;
         }
 
-        /// <summary>Вибрана компонента зусиль у пластинах.</summary>
+        /// <summary>The chosen quad force component.</summary>
         public static Dictionary<int, double> ReadQuadForces(CdbWrapper cdb, int lc, int component)
         {
             var result = new Dictionary<int, double>();
@@ -119,7 +119,7 @@ namespace ALNOVIO.GH.Core
             }
         }
 
-        /// <summary>Напруження у пластинах із сирих записів 220 (значення ділиться на 1000).</summary>
+        /// <summary>Quad stresses from the raw 220 records (each value divided by 1000).</summary>
         public static Dictionary<int, double> ReadQuadStress(CdbWrapper cdb, int lc, int component)
         {
             var result = new Dictionary<int, double>();
@@ -146,7 +146,7 @@ namespace ALNOVIO.GH.Core
         }
 
         /// <summary>
-        /// Моменти й нормальні сили у пластинах (Mxx, Myy, Mxy, Nx, Ny, Nxy).
+        /// Quad moments and membrane forces (Mxx, Myy, Mxy, Nx, Ny, Nxy).
         /// </summary>
         public static Dictionary<int, (double Mxx, double Myy, double Mxy, double Nx, double Ny, double Nxy)> ReadQuadForcesAll(CdbWrapper cdb, int lc)
         {
@@ -160,8 +160,8 @@ namespace ALNOVIO.GH.Core
         }
 
         /// <summary>
-        /// Напруження із зусиль і товщини t: sigma = (N/t ± M*6/t²)/1000.
-        /// Волокна: 0=нижнє, 1=верхнє, 2=середнє.
+        /// Stress from the forces and thickness t: sigma = (N/t ± M*6/t²)/1000.
+        /// Fibres: 0 = bottom, 1 = top, 2 = mid.
         /// </summary>
         public static double DerivedQuadStress((double M_a, double M_b, double M_ab, double N_a, double N_b, double N_ab) f,
                                                double t, int component, int fibre)
