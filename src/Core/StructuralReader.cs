@@ -7,7 +7,7 @@ namespace ALNOVIO.GH.Core
 {
     /// <summary>
     /// Structural LINES (KWH 31) and POINTS (KWH 30) for the structure background.
-    /// Read directly from the CDB through the handle port. Lines without a usable
+    /// Read directly from the CDB through CdbWrapper. Lines without a usable
     /// geometry reference are drawn as straight chords between their end points.
     ///
     /// Line record KWH 31 (type 0): p0node at word 1, p1node at word 2, char[17] name at byte 88.

@@ -7,7 +7,7 @@ namespace ALNOVIO.GH.Core
 {
     /// <summary>
     /// TENDONS (KWH 44) with the prestress factor along the tendon, read through the
-    /// handle port. Records per tendon, by type (word 0):
+    /// CdbWrapper. Records per tendon, by type (word 0):
     ///   5  definition: duct geometry id at word 5, scheme at word 6, material at word 7,
     ///      number of tendons/strands at word 8, char[17] name at byte 76
     ///   7  geometry id of the TENDON axis in KWH 3 at word 1
