@@ -19,8 +19,6 @@ namespace ALNOVIO.GH.Core
     /// </summary>
     public static class TendonReader
     {
-        const int KwhTendon = 44, KwhGeom = 3;
-
         static int I(byte[] b, int o) => BitConverter.ToInt32(b, o);
         static float F(byte[] b, int o) => BitConverter.ToSingle(b, o);
         static double D(byte[] b, int o) => BitConverter.ToDouble(b, o);
@@ -60,13 +58,13 @@ namespace ALNOVIO.GH.Core
         public static List<TendonRec> Read(CdbWrapper cdb)
         {
             // Unlike the other readers, non-positive key numbers are not filtered out here.
-            var keys = cdb.EnumerateKeys().Where(k => k.kwh == KwhTendon).Select(k => k.no).ToList();
+            var keys = cdb.EnumerateKeys().Where(k => k.kwh == CdbRecords.KwhTendons).Select(k => k.no).ToList();
             var result = new List<TendonRec>(keys.Count);
             var buf = new byte[262144];
             foreach (int nr in keys)
             {
                 var rec = new TendonRec { Nr = nr };
-                while (cdb.GetRaw(KwhTendon, nr, buf, out int len, 1) == 0)
+                while (cdb.GetRaw(CdbRecords.KwhTendons, nr, buf, out int len, 1) == 0)
                 {
                     // Too short to hold a type word plus one value; such records are skipped but
                     // the loop keeps draining the key.
@@ -126,7 +124,7 @@ namespace ALNOVIO.GH.Core
             {
                 // Reads until the key is exhausted; a KWH 3 key may hold one header and many
                 // control point records.
-                if (cdb.GetRaw(KwhGeom, geomId, buf, out int len, 1) != 0) break;
+                if (cdb.GetRaw(CdbRecords.KwhGeometry, geomId, buf, out int len, 1) != 0) break;
                 if (len < 8) continue;
                 int kind = I(buf, 0);
                 if (kind == 190) // NURBS header: word[1] = degree, doubles from byte 8 = knot vector

@@ -17,7 +17,7 @@ namespace ALNOVIO.GH.Core
         /// <summary>
         /// KwlBeamTendon is the fixed key under KWH 100; the load case is the key under KWH 104.
         /// </summary>
-        const int KwhBeam = 100, KwlBeamTendon = 5, KwhCreep = 104;
+        const int KwlBeamTendon = 5, KwhCreep = 104;
 
         static int I(byte[] b, int o) => System.BitConverter.ToInt32(b, o);
         static float F(byte[] b, int o) => System.BitConverter.ToSingle(b, o);
@@ -47,7 +47,7 @@ namespace ALNOVIO.GH.Core
             var initSamples = new Dictionary<long, List<(Point3d pos, double force, double area)>>();
             while (true)
             {
-                if (cdb.GetRaw(KwhBeam, KwlBeamTendon, buf, out int L, 1) != 0) break;
+                if (cdb.GetRaw(CdbRecords.KwhBeams, KwlBeamTendon, buf, out int L, 1) != 0) break;
                 // 44 bytes reaches the area float at bytes 40 to 43.
                 if (L < 44) continue;
                 int line = I(buf, 0), node = I(buf, 4);
